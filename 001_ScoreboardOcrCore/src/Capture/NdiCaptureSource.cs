@@ -23,3 +23,19 @@ public sealed class NdiSourceDescriptor
     public string UrlAddress { get; init; } = string.Empty;
     public override string ToString() => Name;
 }
+
+// TEMPORARY PLACEHOLDER — replaced by the NDI issue.
+public sealed class NdiCaptureSource : IVideoCaptureSource
+{
+    public NdiCaptureSource(string preferredSourceName = "") { }
+    public static List<NdiSourceDescriptor> DiscoverSourcesDetailed(int waitMs, out string? errorDetail) { errorDetail = "n/a"; return new(); }
+    public string SourceName => "NDI";
+    public bool IsRunning => false;
+    public double CurrentFps => 0;
+    public string StatusMessage => "";
+    public event Action<RawVideoFrame>? FrameArrived;
+    public event Action<string>? StatusChanged;
+    public void Start() { }
+    public void Stop() { }
+    public void Dispose() { }
+}

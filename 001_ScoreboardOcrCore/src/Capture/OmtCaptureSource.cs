@@ -454,3 +454,12 @@ public sealed class OmtCaptureSource : IVideoCaptureSource
 
     public void Dispose() => Stop();
 }
+
+/// <summary>
+/// An OMT sender found by discovery; its text form is its address.
+/// </summary>
+public sealed class OmtSourceDescriptor
+{
+    public string Address { get; init; } = string.Empty;
+    public override string ToString() => Address;
+}

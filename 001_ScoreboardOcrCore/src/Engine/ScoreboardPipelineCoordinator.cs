@@ -257,7 +257,7 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
         // OnRawFrameArrived.
         StopCapture();
 
-        // Any source kind not listed falls back to the simulator with simulateCleanGraphic set to
+        // Any source kind not listed falls back to the simulator with graphicStyle set to
         // false.
         IVideoCaptureSource source = Profile.VideoSource switch
         {
@@ -271,9 +271,9 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
                 new OmtCaptureSource(Profile.SelectedDeviceName),
                 
             VideoSourceKind.SimulatorCleanGraphic => 
-                new SimulatorCaptureSource(simulateCleanGraphic: true, fps: Profile.PreferredFps),
+                new SimulatorCaptureSource(graphicStyle: true, targetFps: Profile.PreferredFps),
                 
-            _ => new SimulatorCaptureSource(simulateCleanGraphic: false, fps: Profile.PreferredFps)
+            _ => new SimulatorCaptureSource(graphicStyle: false, targetFps: Profile.PreferredFps)
         };
 
         _captureSource = source;

@@ -10,5 +10,6 @@ public enum ColorChannelFilter
     AmberYellowLed,
     GreenLed,
     BlueWhite,
-    InvertedDarkOnLight
+    InvertedDarkOnLight,
+    Auto
 }

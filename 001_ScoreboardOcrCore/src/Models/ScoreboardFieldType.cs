@@ -1,5 +1,5 @@
 /*
- * Built-in field types number upward from Minutes at zero to GameClock at 16.
+ * Built-in field types number upward from Minutes at zero to GameClock at 16, then GameClockTenths at 17.
  */
 namespace ScoreboardOcr.Core.Models;
 
@@ -22,6 +22,7 @@ public enum ScoreboardFieldType
     PossessionHomeArrow,
     PossessionAwayArrow,
     GameClock,
+    GameClockTenths,
     /// <summary>
     /// Custom is pinned at 100, outside that built-in range.
     /// </summary>

@@ -342,9 +342,9 @@ public sealed partial class DualScoreboardOcrEngine
             }
 
             // Value is 1 or 0 with fixed confidence 0.98. An unlit lamp is marked for review, and
-            // LastMaskArea carries the raw lit-pixel count.
+            // LitPixels carries the raw lit-pixel count.
             return new RawFieldReading(roi.Field, isLit ? 1 : 0, 0.98f, temporalDifference,
-                RequiresReview: !isLit, LitPixelCount: isLit ? 1 : 0, LastMaskArea: litCount, SpreadContrast: spread);
+                IsBlank: !isLit, DetectedDigitCount: isLit ? 1 : 0, LitPixels: litCount, Contrast: spread);
         }
 
         if (roi.Mode == OcrRecognitionMode.IndicatorDots ||
@@ -359,7 +359,7 @@ public sealed partial class DualScoreboardOcrEngine
             int dotCount = EvaluateIndicatorDots(gray, rw, rh, Math.Max(1, roi.MaxIndicatorDots), minGray, maxGray,
                 roi.AutoThreshold, roi.ManualThreshold);
             return new RawFieldReading(roi.Field, dotCount, 0.96f, temporalDifference,
-                RequiresReview: dotCount == 0, LitPixelCount: dotCount, LastMaskArea: 0, SpreadContrast: spread);
+                IsBlank: dotCount == 0, DetectedDigitCount: dotCount, LitPixels: 0, Contrast: spread);
         }
 
         // Validación básica de contraste.
@@ -372,7 +372,7 @@ public sealed partial class DualScoreboardOcrEngine
                 ExportInspectionPreview(mask, rw, rh, null);
             }
 
-            return new RawFieldReading(roi.Field, null, 0.90f, temporalDifference, RequiresReview: true);
+            return new RawFieldReading(roi.Field, null, 0.90f, temporalDifference, IsBlank: true);
         }
 
         // 7) Reloj unificado de marcador: MM:SS o SS.D en un solo campo.
@@ -404,7 +404,7 @@ public sealed partial class DualScoreboardOcrEngine
 
         if (digitBoxes.Count == 0)
         {
-            return new RawFieldReading(roi.Field, null, 0.85f, temporalDifference, RequiresReview: true);
+            return new RawFieldReading(roi.Field, null, 0.85f, temporalDifference, IsBlank: true);
         }
 
         // 9) Clasificación individual por dígito.
@@ -464,14 +464,14 @@ public sealed partial class DualScoreboardOcrEngine
 
         if (validClassifiedCount == 0)
         {
-            return new RawFieldReading(roi.Field, null, 0.0f, temporalDifference, RequiresReview: true);
+            return new RawFieldReading(roi.Field, null, 0.0f, temporalDifference, IsBlank: true);
         }
 
-        // Confidence is the mean similarity of the accepted digits only. LitPixelCount reports how
+        // Confidence is the mean similarity of the accepted digits only. DetectedDigitCount reports how
         // many were accepted.
         float meanConf = sumClassConfidence / validClassifiedCount;
         return new RawFieldReading(roi.Field, compositeSum, meanConf, temporalDifference,
-            RequiresReview: false, LitPixelCount: validClassifiedCount, LastMaskArea: 0, SpreadContrast: 0);
+            IsBlank: false, DetectedDigitCount: validClassifiedCount, LitPixels: 0, Contrast: 0);
     }
 
     /// <summary>
@@ -501,7 +501,7 @@ public sealed partial class DualScoreboardOcrEngine
                 ExportInspectionPreview(mask, w, h, glyphBoxes);
             }
 
-            return new RawFieldReading(roi.Field, null, 0f, 0f, true, LitPixelCount: glyphBoxes.Count, LastMaskArea: 0, SpreadContrast: 0);
+            return new RawFieldReading(roi.Field, null, 0f, 0f, true, DetectedDigitCount: glyphBoxes.Count, LitPixels: 0, Contrast: 0);
         }
 
         var glyphs = new List<SegmentedDigitBox>(glyphBoxes.Count);
@@ -559,7 +559,7 @@ public sealed partial class DualScoreboardOcrEngine
                 ExportInspectionPreview(mask, w, h, glyphs);
             }
 
-            return new RawFieldReading(roi.Field, null, 0f, 0f, true, LitPixelCount: count, LastMaskArea: 0, SpreadContrast: 0);
+            return new RawFieldReading(roi.Field, null, 0f, 0f, true, DetectedDigitCount: count, LitPixels: 0, Contrast: 0);
         }
 
         // Only the gaps after the first or second accepted glyph are tried, and never one that
@@ -779,15 +779,15 @@ public sealed partial class DualScoreboardOcrEngine
             compositeValue,
             confidenceSum / count,
             sepDiffNorm,
-            RequiresReview: false,
-            LitPixelCount: count,
-            LastMaskArea: 0,
-            SpreadContrast: 0,
-            ClockMmOrSecondWhole: mm,
-            ClockSecondOrDecimalWhole: ssOrWhole,
-            ClockDeciSecondDigit: deciDigit,
-            ClockShowsPoint: hasPoint,
-            ClockLayoutNote: layoutNote);
+            IsBlank: false,
+            DetectedDigitCount: count,
+            LitPixels: 0,
+            Contrast: 0,
+            ClockMinutes: mm,
+            ClockSeconds: ssOrWhole,
+            ClockTenths: deciDigit,
+            ClockIsSubMinute: hasPoint,
+            ClockFormatHint: layoutNote);
     }
 
     /// <summary>
