@@ -82,11 +82,11 @@ namespace ScoreboardOcr.App
 
         private void RefreshUiState()
         {
-            // Any mode other than Activated, Trial or Expired falls to the default branch and is
+            // Any mode other than Licensed, TrialActive or TrialExpired falls to the default branch and is
             // treated as unlicensed.
             switch (_licenseManager.Mode)
             {
-                case LicenseMode.Activated:
+                case LicenseMode.Licensed:
                     BadgeMode.Background = new SolidColorBrush(Color.FromRgb(18, 66, 36));
                     BadgeMode.BorderBrush = new SolidColorBrush(Color.FromRgb(46, 160, 67));
                     TxtModeBadge.Foreground = new SolidColorBrush(Color.FromRgb(126, 231, 135));
@@ -99,7 +99,7 @@ namespace ScoreboardOcr.App
                     BtnCloseOrExit.Content = AppLocalizer.T("Continuar", "Continue");
                     break;
 
-                case LicenseMode.Trial:
+                case LicenseMode.TrialActive:
                     var remaining = _licenseManager.RemainingTrialTime;
                     BadgeMode.Background = new SolidColorBrush(Color.FromRgb(64, 42, 10));
                     BadgeMode.BorderBrush = new SolidColorBrush(Color.FromRgb(255, 184, 0));
@@ -118,7 +118,7 @@ namespace ScoreboardOcr.App
                     BtnCloseOrExit.Content = AppLocalizer.T("Volver al Trial", "Back to Trial");
                     break;
 
-                case LicenseMode.Expired:
+                case LicenseMode.TrialExpired:
                     BadgeMode.Background = new SolidColorBrush(Color.FromRgb(90, 22, 22));
                     BadgeMode.BorderBrush = new SolidColorBrush(Color.FromRgb(248, 81, 73));
                     TxtModeBadge.Foreground = new SolidColorBrush(Color.FromRgb(255, 123, 114));

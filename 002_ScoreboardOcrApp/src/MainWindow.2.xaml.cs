@@ -110,10 +110,10 @@ public partial class MainWindow : Window
             TxtAwayBonusLabel.Foreground = st.AwayBonus ? System.Windows.Media.Brushes.White : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(72, 79, 88));
 
             // Posesión
-            TxtHomePossArrow.Visibility = st.Possession == ScoreboardOcr.Core.Models.PossessionDirection.TowardTeamA ? Visibility.Visible : Visibility.Hidden;
+            TxtHomePossArrow.Visibility = st.Possession == ScoreboardOcr.Core.Models.PossessionDirection.Home ? Visibility.Visible : Visibility.Hidden;
             // The arrows use Hidden rather than Collapsed so they keep their layout space. Any
             // possession value other than the two teams hides both arrows.
-            TxtAwayPossArrow.Visibility = st.Possession == ScoreboardOcr.Core.Models.PossessionDirection.TowardTeamB ? Visibility.Visible : Visibility.Hidden;
+            TxtAwayPossArrow.Visibility = st.Possession == ScoreboardOcr.Core.Models.PossessionDirection.Away ? Visibility.Visible : Visibility.Hidden;
 
             // Telemetría en vivo
             TxtTelemetryFps.Text = $"FPS: {st.CaptureFps:0.0}";
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
                 // use the field type name. The lookup below uses f.UniqueId, so a field whose id
                 // does not match either form stays "--". A later reading with the same key
                 // replaces an earlier one.
-                var key = r.Field == ScoreboardOcr.Core.Models.ScoreboardFieldType.CustomParameter && !string.IsNullOrEmpty(r.CustomKey)
+                var key = r.Field == ScoreboardOcr.Core.Models.ScoreboardFieldType.Custom && !string.IsNullOrEmpty(r.CustomKey)
                     ? "custom:" + r.CustomKey
                     : r.Field.ToString();
                 byKey[key] = r;
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
                 // field missing either falls through to the indicator check and then to the plain
                 // numeric branch.
                 if ((f.Field == ScoreboardOcr.Core.Models.ScoreboardFieldType.GameClock ||
-                    (f.IsCustom && f.CustomKind == ScoreboardOcr.Core.Models.CustomParameterKind.Clock)) && reading.ClockMinutes.HasValue && reading.ClockSeconds.HasValue)
+                    (f.IsCustom && f.CustomKind == ScoreboardOcr.Core.Models.CustomParameterKind.ClockTimer)) && reading.ClockMinutes.HasValue && reading.ClockSeconds.HasValue)
                 {
                     // Sub-minute readings show seconds and one tenths digit, with tenths
                     // defaulting to 0 when missing. So 7 s and 3 tenths gives "07.3", and 2 min 5
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
                             $"Clock: {valueStr} [{reading.ClockFormatHint}] | Conf: {reading.Confidence * 100f:0}% | Mot: {reading.ActivityDelta:0.000}");
                     }
                 }
-                else if (f.Mode == ScoreboardOcr.Core.Models.OcrRecognitionMode.BinaryIndicator || (f.IsCustom && f.CustomKind == ScoreboardOcr.Core.Models.CustomParameterKind.Indicator))
+                else if (f.Mode == ScoreboardOcr.Core.Models.OcrRecognitionMode.IndicatorLit || (f.IsCustom && f.CustomKind == ScoreboardOcr.Core.Models.CustomParameterKind.Indicator))
                 {
                     // A value of 1 means lit; any other value, including null, shows OFF. The
                     // lit-pixel count takes the place of the confidence.
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
             // Turning learning on also switches to the learning tab and captures every visible
             // glyph at once; the returned count is not used here.
             MainTabs.SelectedItem = TabLearning;
-            _coordinator.CaptureVisibleCharactersNow(captureFromSelectedFieldOnly: false);
+            _coordinator.CaptureVisibleCharactersNow(onlyInspectedField: false);
             TxtStatusMsg.Text = "Modo Aprendizaje ACTIVO: auto-capturando caracteres nuevos en el listado.";
         }
         else
@@ -508,7 +508,7 @@ public partial class MainWindow : Window
     {
         // The count covers newly added glyphs only; zero means every visible glyph was already
         // listed.
-        int added = _coordinator.CaptureVisibleCharactersNow(captureFromSelectedFieldOnly: false);
+        int added = _coordinator.CaptureVisibleCharactersNow(onlyInspectedField: false);
         MainTabs.SelectedItem = TabLearning;
         TxtStatusMsg.Text = added > 0
             ? $"Se capturaron {added} carácter(es) nuevo(s) desde la pantalla actual."
@@ -517,7 +517,7 @@ public partial class MainWindow : Window
 
     private void BtnCaptureSelectedField_Click(object sender, RoutedEventArgs e)
     {
-        int added = _coordinator.CaptureVisibleCharactersNow(captureFromSelectedFieldOnly: true);
+        int added = _coordinator.CaptureVisibleCharactersNow(onlyInspectedField: true);
         MainTabs.SelectedItem = TabLearning;
         TxtStatusMsg.Text = added > 0
             ? $"Se añadieron {added} carácter(es) del campo seleccionado al listado."

@@ -12,7 +12,6 @@
 using ScoreboardOcr.App.Localization;
 using ScoreboardOcr.Core.Engine;
 using ScoreboardOcr.Core.Models;
-using ScoreboardOcr.Core.Output;
 using ScoreboardOcr.Core.Vision;
 using System;
 using System.Windows;

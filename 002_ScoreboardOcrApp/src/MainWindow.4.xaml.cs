@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         // The new field was appended, so it is the last index; selecting it and loading it into
         // the editor prepares it for drawing its ROI.
         _selectedFieldIndex = _coordinator.Profile.Fields.Count - 1;
-        RefreshFieldsList();
+        RefreshFieldsList(null);
         LstFields.SelectedIndex = _selectedFieldIndex;
         LoadSelectedFieldToEditor();
         RedrawRoiOverlays();
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         // stays at 0; when the list becomes empty the bound is Math.Max(0, -1) = 0, so the index
         // is still 0.
         _selectedFieldIndex = Math.Clamp(_selectedFieldIndex - 1, 0, Math.Max(0, _coordinator.Profile.Fields.Count - 1));
-        RefreshFieldsList();
+        RefreshFieldsList(null);
         LstFields.SelectedIndex = _selectedFieldIndex;
         LoadSelectedFieldToEditor();
         RedrawRoiOverlays();
@@ -111,13 +111,13 @@ public partial class MainWindow : Window
         // The combo index is cast straight to CustomParameterKind, so the item order in the combo
         // must match the enum order.
         field.CustomKind = (CustomParameterKind)CmbCustomKind.SelectedIndex;
-        // The kind decides the recognition mode: Minutes uses the clock mode, Timer uses the timer
-        // mode, and every other kind uses Auto.
+        // The kind decides the recognition mode: Indicator uses the lit-indicator mode, DotCounter
+        // the dot-count mode, and every other kind (clocks included) uses Auto.
         field.Mode = field.CustomKind switch
         {
-            CustomParameterKind.Minutes => OcrRecognitionMode.ClockMinutesSeconds,
-            CustomParameterKind.Timer => OcrRecognitionMode.TimerMinutesSeconds,
-            _ => OcrRecognitionMode.Auto
+            CustomParameterKind.Indicator => OcrRecognitionMode.IndicatorLit,
+            CustomParameterKind.DotCounter => OcrRecognitionMode.IndicatorDots,
+            _ => OcrRecognitionMode.AutoHybrid
         };
         // Only the Number kind resets MaxDigits, to 4; other kinds keep their current digit count.
         if (field.CustomKind == CustomParameterKind.Number)
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
 
         // The simulated sources need no device: a preset quad is applied, the device name is
         // cleared and capture starts at once.
-        if (kind == VideoSourceKind.ScoreboardSimulator)
+        if (kind == VideoSourceKind.SimulatorCleanGraphic)
         {
             ApplyFlatQuad();
             _coordinator.Profile.SelectedDeviceName = string.Empty;
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (kind == VideoSourceKind.SimulatedArena)
+        if (kind == VideoSourceKind.SimulatorLedArena)
         {
             ApplyArenaQuad();
             _coordinator.Profile.SelectedDeviceName = string.Empty;
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
 
         // Only device-based sources use this list; choosing an entry stores its name and calls
         // StartCapture.
-        if (_coordinator.Profile.VideoSource is VideoSourceKind.BlackmagicDeckLink or VideoSourceKind.Ndi6 or VideoSourceKind.Omt)
+        if (_coordinator.Profile.VideoSource is VideoSourceKind.BlackmagicDeckLink or VideoSourceKind.NdiNetwork or VideoSourceKind.OmtNetwork)
         {
             _coordinator.Profile.SelectedDeviceName = CmbDevices.SelectedItem.ToString() ?? string.Empty;
             _coordinator.StartCapture();
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
     {
         var kind = _coordinator.Profile.VideoSource;
         // For a device-based source only that kind is rescanned, and capture is not started.
-        if (kind is VideoSourceKind.BlackmagicDeckLink or VideoSourceKind.Ndi6 or VideoSourceKind.Omt)
+        if (kind is VideoSourceKind.BlackmagicDeckLink or VideoSourceKind.NdiNetwork or VideoSourceKind.OmtNetwork)
         {
             await DiscoverAndPopulateSourcesAsync(kind, autoStartFirst: false);
             return;
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
             VideoSourceKind.BlackmagicDeckLink => AppLocalizer.T(
                 "Buscando tarjetas Blackmagic DeckLink...",
                 "Scanning Blackmagic DeckLink cards..."),
-            VideoSourceKind.Omt => AppLocalizer.T(
+            VideoSourceKind.OmtNetwork => AppLocalizer.T(
                 "Buscando fuentes OMT (Open Media Transport) en la red...",
                 "Scanning OMT (Open Media Transport) network sources..."),
             _ => AppLocalizer.T(
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
                 names = list;
                 status = s;
             }
-            else if (kind == VideoSourceKind.Omt)
+            else if (kind == VideoSourceKind.OmtNetwork)
             {
                 var (list, s) = await Task.Run(() =>
                 {
@@ -514,7 +514,7 @@ public partial class MainWindow : Window
                     VideoSourceKind.BlackmagicDeckLink => AppLocalizer.T(
                         "No se detectaron tarjetas Blackmagic de captura activas.",
                         "No active Blackmagic capture cards detected."),
-                    VideoSourceKind.Omt => AppLocalizer.T(
+                    VideoSourceKind.OmtNetwork => AppLocalizer.T(
                         "No se encontraron fuentes OMT activas en la red (puedes escribir omt://IP:puerto y pulsar Iniciar).",
                         "No active OMT sources found on LAN (you can also type omt://IP:port and click Start)."),
                     _ => AppLocalizer.T(

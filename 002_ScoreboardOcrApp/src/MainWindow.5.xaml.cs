@@ -18,14 +18,8 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using ScoreboardOcr.App.Localization;
 using ScoreboardOcr.Core.Capture;
-using ScoreboardOcr.Core.Capture.Decoding;
-using ScoreboardOcr.Core.CodeReader;
-using ScoreboardOcr.Core.Geometry;
-using ScoreboardOcr.Core.Imaging;
 using ScoreboardOcr.Core.Models;
 using ScoreboardOcr.Core.Outputs;
-using ScoreboardOcr.Core.Recognition;
-using ScoreboardOcr.Core.Services;
 
 namespace ScoreboardOcr.App
 {
@@ -62,6 +56,20 @@ namespace ScoreboardOcr.App
             }
             if (int.TryParse(TxtRefereeHoldMs.Text, out int holdMs))
                 timing.SteadyRefereeCorrectionMs = Math.Clamp(holdMs, 250, 5000);
+        }
+
+        /// <summary>
+        /// Reads back a list shown as "24, 14": commas or spaces separate the numbers, tokens that
+        /// are not integers are skipped, and a blank box gives an empty list.
+        /// </summary>
+        private static List<int> ParseIntList(string? text)
+        {
+            var list = new List<int>();
+            foreach (var token in (text ?? string.Empty).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (int.TryParse(token, out int v)) list.Add(v);
+            }
+            return list;
         }
 
         // ---------------------------------------------------------
@@ -448,8 +456,8 @@ namespace ScoreboardOcr.App
         }
 
         /// <summary>
-        /// Loads a profile file, hands it to the coordinator with fields reset to defaults, and
-        /// then rebuilds every view from it.
+        /// Loads a profile file, hands it to the coordinator with its own fields, restarting the
+        /// source, and then rebuilds every view from it.
         /// </summary>
         private void BtnLoadProfile_Click(object sender, RoutedEventArgs e)
         {
@@ -457,7 +465,7 @@ namespace ScoreboardOcr.App
             if (d.ShowDialog() == true)
             {
                 var loaded = ScoreboardProfile.LoadFromFile(d.FileName);
-                _coordinator.LoadProfile(loaded, resetFieldsToDefaults: true);
+                _coordinator.LoadProfile(loaded, restartSource: true);
                 // The field index is reset before the list and editor refresh so the editor does
                 // not use an index from the previous profile.
                 _selectedFieldIndex = 0;
@@ -540,9 +548,9 @@ namespace ScoreboardOcr.App
 
         private void BtnSimArrow_Click(object sender, RoutedEventArgs e)
         {
-            // Any possession value other than HomeRight becomes HomeRight.
+            // Any possession value other than Home becomes Home.
             if (_coordinator.ActiveCaptureSource is SimulatorCaptureSource sim) sim.TogglePossessionArrow();
-            else _coordinator.LogicEngine.ApplyManualOverride(s => s.Possession = s.Possession == PossessionDirection.HomeRight ? PossessionDirection.HomeLeft : PossessionDirection.HomeRight);
+            else _coordinator.LogicEngine.ApplyManualOverride(s => s.Possession = s.Possession == PossessionDirection.Home ? PossessionDirection.Away : PossessionDirection.Home);
         }
 
         /// <summary>

@@ -17,11 +17,8 @@ using System.Windows.Threading;
 using ScoreboardOcr.App.Localization;
 using ScoreboardOcr.Core.Engine;
 using ScoreboardOcr.Core.Licensing;
-using ScoreboardOcr.Core.Extraction;
 using ScoreboardOcr.Core.Models;
 using ScoreboardOcr.Core.Outputs;
-using ScoreboardOcr.Core.Timing;
-using ScoreboardOcr.Core.Utils;
 using Path = System.IO.Path;
 
 namespace ScoreboardOcr.App;
@@ -70,7 +67,6 @@ public partial class MainWindow : Window
     private int _draggingCornerIndex = -1;
     private Point _roiDragStart;
     private List<(int RoiIndex, double X, double Y)> _roiMoveOrig = [];
-    private double _roiMoveMinDx, _roiMoveMaxDx, _roiMoveMinDy, _roiMoveMaxDy;
 
     public MainWindow()
     {
@@ -127,7 +123,7 @@ public partial class MainWindow : Window
         BtnLangToggle.Content = AppLocalizer.IsEnglish ? "ES" : "EN";
         UpdateLicenseBadgeUi();
         LoadSelectedFieldToEditor();
-        RefreshFieldsList();
+        RefreshFieldsList(null);
         RedrawRoiOverlays();
         RefreshLearnedCatalogUi();
         // The learning button caption is rebuilt from the checkbox state, because
@@ -145,7 +141,7 @@ public partial class MainWindow : Window
         SyncProfileToControls();
         _suppressUiEvents = false;
         ApplyLanguage();
-        RefreshFieldsList();
+        RefreshFieldsList(null);
         // Selecting the first field gives the field editor a starting target.
         LstFields.SelectedIndex = 0;
         RefreshLearnedCatalogUi();
@@ -158,7 +154,7 @@ public partial class MainWindow : Window
         if (!_licenseManager.TryLoadSavedLicense())
         {
             _coordinator.OutputDispatcher.OutputsBlockedByLicense = true;
-            LicenseWindow lw = new LicenseWindow(_licenseManager, requireValid: true) { Owner = this };
+            LicenseWindow lw = new LicenseWindow(_licenseManager, allowTrialStart: true) { Owner = this };
             if (lw.ShowDialog() != true || !_licenseManager.IsOperational)
             {
                 Close();
@@ -187,10 +183,10 @@ public partial class MainWindow : Window
         _coordinator.StopCapture();
         BtnStartStop.Content = AppLocalizer.T("Iniciar", "Start");
         TxtStatusMsg.Text = "Modo Trial de 7 minutos finalizado — captura y salidas detenidas.";
-        LicenseWindow lw = new LicenseWindow(_licenseManager, requireValid: false) { Owner = this };
+        LicenseWindow lw = new LicenseWindow(_licenseManager, allowTrialStart: false) { Owner = this };
         // Only a Full licence resumes capture from here. If the dialog is declined, outputs stay
         // blocked and capture stays stopped.
-        if (lw.ShowDialog() == true && _licenseManager.Mode == LicenseMode.Full)
+        if (lw.ShowDialog() == true && _licenseManager.Mode == LicenseMode.Licensed)
         {
             _coordinator.OutputDispatcher.OutputsBlockedByLicense = false;
             UpdateLicenseBadgeUi();
@@ -204,7 +200,7 @@ public partial class MainWindow : Window
     {
         switch (_licenseManager.Mode)
         {
-            case LicenseMode.Trial:
+            case LicenseMode.TrialActive:
                 TimeSpan remain = _licenseManager.RemainingTrialTime;
                 // Example: 0:45 remaining gives "TRIAL 00:45" and the warning colours; 6:05
                 // remaining gives TotalMinutes 6.08, cast to 6, and "TRIAL 06:05".
@@ -223,7 +219,7 @@ public partial class MainWindow : Window
                     "Modo Trial (7 min/sesión) · HWID: " + _licenseManager.MachineId + ". Haz clic para activar.",
                     "Trial Mode (7 min/session) · HWID: " + _licenseManager.MachineId + ". Click to activate.");
                 break;
-            case LicenseMode.Full:
+            case LicenseMode.Licensed:
                 BtnLicenseBadge.Content = "✓ PRO";
                 BtnLicenseBadge.Background = new SolidColorBrush(Color.FromRgb(18, 66, 36));
                 BtnLicenseBadge.BorderBrush = new SolidColorBrush(Color.FromRgb(46, 160, 67));
@@ -244,9 +240,9 @@ public partial class MainWindow : Window
 
     private void BtnLicenseBadge_Click(object sender, RoutedEventArgs e)
     {
-        // The dialog requires a valid licence only when the manager is Locked; in other modes the
-        // user may dismiss it.
-        LicenseWindow lw = new LicenseWindow(_licenseManager, requireValid: _licenseManager.Mode == LicenseMode.Locked) { Owner = this };
+        // The dialog offers the trial only while the manager is Unlicensed; in every mode the user
+        // may dismiss it.
+        LicenseWindow lw = new LicenseWindow(_licenseManager, allowTrialStart: _licenseManager.Mode == LicenseMode.Unlicensed) { Owner = this };
         bool? result = lw.ShowDialog();
         UpdateLicenseBadgeUi();
         // If the licence is operational after an accepted dialog, outputs are unblocked but
@@ -274,7 +270,7 @@ public partial class MainWindow : Window
     {
         if (_licenseManager.IsOperational)
             return true;
-        LicenseWindow lw = new LicenseWindow(_licenseManager, requireValid: false) { Owner = this };
+        LicenseWindow lw = new LicenseWindow(_licenseManager, allowTrialStart: false) { Owner = this };
         bool? result = lw.ShowDialog();
         UpdateLicenseBadgeUi();
         if (result == true && _licenseManager.IsOperational)
@@ -299,7 +295,7 @@ public partial class MainWindow : Window
         // selects index 0.
         CmbFps.SelectedIndex = p.PreferredFps == 50 ? 1 : 0;
         CmbBmConnector.SelectedIndex = (int)p.BlackmagicConnector;
-        CmbBmConnector.Visibility = p.VideoSource == VideoSourceKind.BlackmagicDecklink
+        CmbBmConnector.Visibility = p.VideoSource == VideoSourceKind.BlackmagicDeckLink
             ? Visibility.Visible
             : Visibility.Collapsed;
         CmbDevices.Text = p.SelectedDeviceName;
@@ -338,7 +334,7 @@ public partial class MainWindow : Window
         ChkVmixIndicatorVis.IsChecked = p.Output.VmixToggleIndicatorVisibility;
 
         // The default title map is built once and passed to every per-field lookup below.
-        OutputConfig vmixDef = OutputConfig.CreateDefaultVmixTitleMap();
+        Dictionary<string, string> vmixDef = OutputConfig.CreateDefaultVmixTitleMap();
         VmixKeyClock.Text = VmixRowFor("clock", p, vmixDef);
         VmixKeyShot.Text = VmixRowFor("shotclock", p, vmixDef);
         VmixKeyHome.Text = VmixRowFor("home_score", p, vmixDef);
@@ -381,5 +377,23 @@ public partial class MainWindow : Window
         UpdateLearningModeVisualState();
 
         _suppressUiEvents = false;
+    }
+
+    /// <summary>
+    /// The vMix field shown for a key: the profile's title map, else the default map (MainWindow.7).
+    /// </summary>
+    private static string VmixRowFor(string key, ScoreboardProfile p, Dictionary<string, string> vmixDef)
+    {
+        var scope = new ProfileScope { profile = p, vmixDef = vmixDef };
+        return ResolveVmixTitleField(key, ref scope);
+    }
+
+    /// <summary>
+    /// The key-value output name for a key: the profile's key map, else the key itself (MainWindow.7).
+    /// </summary>
+    private static string UdpKeyFor(string key, ScoreboardProfile p, Dictionary<string, string> vmixDef)
+    {
+        var scope = new ProfileScope { profile = p, vmixDef = vmixDef };
+        return ResolveOutputKey(key, ref scope);
     }
 }

@@ -254,6 +254,13 @@ namespace ScoreboardOcr.App.Localization
                 ("Copiar Log", "Copy Log"),
                 ("Guardar .txt", "Save .txt"),
                 ("Limpiar", "Clear"),
+                ("Añadir Parámetro Personalizado", "Add Custom Parameter"),
+                ("Nombre visible:", "Display name:"),
+                ("Clave de variable (salida):", "Variable key (output):"),
+                ("Máx. puntos LED:", "Max LED dots:"),
+                ("Capa vMix (opcional):", "vMix layer (optional):"),
+                ("Cancelar", "Cancel"),
+                ("Añadir", "Add"),
             };
 
             // Indexer assignment is used instead of Add, so a repeated key does not throw and the
@@ -277,23 +284,23 @@ namespace ScoreboardOcr.App.Localization
             // field type added later shows fallback until it gets an arm here.
             return id switch
             {
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.ClockFull => T("Reloj Completo", "Full Clock"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.ClockMinutes => T("Minutos (manual)", "Minutes (manual)"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.ClockSeconds => T("Segundos (manual)", "Seconds (manual)"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.ClockTenths => T("Décimas Reloj", "Clock Tenths"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.GameClock => T("Reloj Completo", "Full Clock"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.Minutes => T("Minutos (manual)", "Minutes (manual)"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.Seconds => T("Segundos (manual)", "Seconds (manual)"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.Tenths => T("Décimas Reloj", "Clock Tenths"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.HomeScore => T("Puntos Local", "Home Score"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.GuestScore => T("Puntos Visitante", "Guest Score"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.AwayScore => T("Puntos Visitante", "Guest Score"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.ShotClock => T("Posesión (24s)", "Shot Clock (24s)"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.ShotClockTenths => T("Décimas Posesión", "Shot Clock Tenths"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.HomeFouls => T("Faltas Local", "Home Fouls"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.GuestFouls => T("Faltas Visitante", "Guest Fouls"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.AwayFouls => T("Faltas Visitante", "Guest Fouls"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.Period => T("Periodo / Cuarto", "Period / Quarter"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.HomeTimeouts => T("T. Muertos Local", "Home Timeouts"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.GuestTimeouts => T("T. Muertos Visit.", "Guest Timeouts"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.AwayTimeouts => T("T. Muertos Visit.", "Guest Timeouts"),
                 ScoreboardOcr.Core.Models.ScoreboardFieldType.HomeBonus => T("Bonus Local", "Home Bonus"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.GuestBonus => T("Bonus Visitante", "Guest Bonus"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.HomeArrow => T("Flecha Local", "Home Arrow"),
-                ScoreboardOcr.Core.Models.ScoreboardFieldType.GuestArrow => T("Flecha Visitante", "Guest Arrow"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.AwayBonus => T("Bonus Visitante", "Guest Bonus"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.PossessionHomeArrow => T("Flecha Local", "Home Arrow"),
+                ScoreboardOcr.Core.Models.ScoreboardFieldType.PossessionAwayArrow => T("Flecha Visitante", "Guest Arrow"),
                 _ => fallback
             };
         }
