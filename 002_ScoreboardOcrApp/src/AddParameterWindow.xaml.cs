@@ -33,7 +33,6 @@ namespace ScoreboardOcr.App
             if (vmixFieldNames != null) names.AddRange(vmixFieldNames);
             CmbVmixTarget.ItemsSource = names;
             AppLocalizer.ApplyToVisualTree(this);
-            TxtDisplayName.Focus();
         }
 
         private void CmbKind_SelectionChanged(object sender, SelectionChangedEventArgs e)
