@@ -162,8 +162,8 @@ public sealed class VmixTcpTitleClient : IDisposable
                 .Append("&Value=")
                 .Append(EncodeVmixParam(valueStr))
                 .Append("\r\n");
-            // The cache is updated while the text is built, before sending; on the TCP path a
-            // failed write goes through Disconnect, which clears the cache again.
+            // The cache is updated while the text is built, before sending; a failed send clears
+            // the cache again (through Disconnect on the TCP path).
             if (previousValues is not null)
             {
                 previousValues[cacheKey] = valueStr;
@@ -535,6 +535,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                     var errBody = await resp.Content.ReadAsStringAsync(ct);
                     LastStatus = $"vMix HTTP :{httpPort} error {(int)resp.StatusCode}: {errBody.Trim()}";
                     _httpFallbackConnected = false;
+                    _lastPushedValues.Clear(); _forceFullSyncNext = true; // lo no entregado se reenvía
                     return;
                 }
             }
@@ -548,8 +549,9 @@ public sealed class VmixTcpTitleClient : IDisposable
         catch (Exception ex)
         {
             // Timeouts and connection errors end up here; the fallback counts as disconnected
-            // until a later batch succeeds.
+            // until a later batch succeeds, and that batch resends every mapped field.
             _httpFallbackConnected = false;
+            _lastPushedValues.Clear(); _forceFullSyncNext = true;
             LastStatus = $"Error HTTP vMix {host}:{httpPort}: {ex.Message}";
         }
     }
