@@ -144,10 +144,10 @@ public sealed class VmixStandIn : IDisposable
         }
     }
 
-    // vMix identifica una entrada por key (GUID), número, título o título corto.
+    // vMix identifica una entrada por key (GUID), número, o título / título corto (distingue mayúsculas).
     private VmixInputData? FindInput(string id) =>
         _inputs.FirstOrDefault(i => i.Key.Equals(id, StringComparison.OrdinalIgnoreCase) || i.Number.ToString() == id)
-        ?? _inputs.FirstOrDefault(i => i.Title.Equals(id, StringComparison.OrdinalIgnoreCase) || i.ShortTitle.Equals(id, StringComparison.OrdinalIgnoreCase));
+        ?? _inputs.FirstOrDefault(i => i.Title == id || i.ShortTitle == id);
 
     private HttpResponseData HandleHttp(HttpRequestData req)
     {
