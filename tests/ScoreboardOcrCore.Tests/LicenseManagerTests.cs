@@ -83,6 +83,12 @@ public sealed class LicenseManagerTests : IDisposable
         var unreachable = await _lm.ActivateOnlineAsync("SBOCR-AAAA-BBBB-CCCC", "http://127.0.0.1:1/");
         Assert.False(unreachable.IsValid);
         Assert.Contains("No se pudo contactar", unreachable.Message);
+
+        using var server = new HostStandIns.LicenseServerStandIn(IPAddress.Loopback, 0, (_, _) => { });
+        var refused = await _lm.ActivateOnlineAsync("SBOCR-AAAA-BBBB-CCCC", $"http://127.0.0.1:{server.Port}/activate");
+        Assert.False(refused.IsValid);
+        Assert.Contains("rechaza todas las claves", refused.Message);
+        Assert.Equal(LicenseMode.Unlicensed, _lm.Mode);
     }
 
     [Fact]
