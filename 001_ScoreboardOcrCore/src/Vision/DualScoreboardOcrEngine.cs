@@ -160,8 +160,9 @@ public sealed partial class DualScoreboardOcrEngine
         }
 
         // Disabled regions add no entry, so the returned list is not index-aligned with
-        // profile.Fields.
-        foreach (var roi in profile.Fields)
+        // profile.Fields. The loop runs over a copy, because the UI thread may add or remove a
+        // custom field while a frame is being read.
+        foreach (var roi in profile.Fields.ToArray())
         {
             if (!roi.Enabled)
             {
