@@ -1,0 +1,177 @@
+using ScoreboardOcr.Core.Capture;
+using ScoreboardOcr.Core.Engine;
+using ScoreboardOcr.Core.Models;
+using Xunit;
+
+namespace ScoreboardOcrCore.Tests;
+
+/// <summary>
+/// Reads the simulator's board through the coordinator: digits, clocks, custom fields, the learned
+/// glyph catalog and the anchor reference.
+/// </summary>
+public class OcrPipelineTests
+{
+    private const int Timeout = 60000;
+
+    private static ScoreboardProfile Profile(VideoSourceKind kind)
+    {
+        var p = PipelineHarness.SimulatorProfile(kind);
+        if (kind == VideoSourceKind.SimulatorCleanGraphic)
+        {
+            // The graphic simulator projects its board onto these corners.
+            p.QuadTopLeft = new(0.15, 0.15);
+            p.QuadTopRight = new(0.85, 0.15);
+            p.QuadBottomRight = new(0.85, 0.82);
+            p.QuadBottomLeft = new(0.15, 0.82);
+        }
+        return p;
+    }
+
+    private static SimulatorCaptureSource Sim(PipelineHarness h) =>
+        Assert.IsType<SimulatorCaptureSource>(h.Coordinator.ActiveCaptureSource);
+
+    private static RawFieldReading Raw(PipelineFrameSnapshot s, ScoreboardFieldType field) =>
+        s.RawReadings.First(r => r.Field == field);
+
+    private static bool Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(Timeout);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) return false;
+            Thread.Sleep(50);
+        }
+        return true;
+    }
+
+    [Theory]
+    [InlineData(VideoSourceKind.SimulatorLedArena)]
+    [InlineData(VideoSourceKind.SimulatorCleanGraphic)]
+    public void SimulatorBoardIsReadIntoStateAndGlitchJumpsAreRejected(VideoSourceKind kind)
+    {
+        using var h = new PipelineHarness(Profile(kind)).Start();
+        var sim = Sim(h);
+        sim.SetClockRunning(false);
+        sim.ResetPeriod(10, 3);
+        sim.AddFoul(home: true);
+
+        // Simulator after the reset: 10:00, shot clock 24, scores 76-74, fouls 1-0, period 3,
+        // timeouts 2-1.
+        static bool Board(ScoreboardState s, int home) =>
+            s.Minutes == 10 && s.Seconds == 0 && s.ShotClock == 24 && !s.IsShotClockBlank &&
+            s.HomeScore == home && s.AwayScore == 74 && s.HomeFouls == 1 && s.AwayFouls == 0 &&
+            s.Period == 3 && s.HomeTimeouts == 2 && s.AwayTimeouts == 1;
+        Assert.NotNull(h.WaitFor(s => Board(s.State, 76), Timeout));
+
+        sim.AddScore(home: true, 2);
+        Assert.NotNull(h.WaitFor(s => Board(s.State, 78), Timeout));
+
+        // Two frames jump the seconds by 27 and the shot clock to 19: both are refused.
+        var logic = h.Coordinator.LogicEngine;
+        long rejected = logic.RejectedGlitchJumpsCount;
+        sim.InjectCameraGlitch();
+        Assert.True(Until(() => logic.RejectedGlitchJumpsCount > rejected));
+        long seq = h.WaitFor(_ => true)!.State.FrameSequence;
+        var after = h.WaitFor(s => s.State.FrameSequence > seq + 5, Timeout);
+        Assert.NotNull(after);
+        Assert.True(Board(after.State, 78));
+    }
+
+    [Fact]
+    public void CustomNumberFieldReadsLikeTheBuiltInOneAndFieldsMayChangeWhileCapturing()
+    {
+        var p = Profile(VideoSourceKind.SimulatorLedArena);
+        var home = p.Fields.First(f => f.Field == ScoreboardFieldType.HomeScore);
+        p.Fields.Add(new FieldRoiConfig
+        {
+            Field = ScoreboardFieldType.Custom, CustomKey = "PuntosLocal", DisplayName = "Puntos",
+            CustomKind = CustomParameterKind.Number, MaxDigits = 3,
+            X = home.X, Y = home.Y, Width = home.Width, Height = home.Height
+        });
+        using var h = new PipelineHarness(p).Start();
+
+        var snap = h.WaitFor(s => s.State.CustomValues.GetValueOrDefault("PuntosLocal") == "76", Timeout);
+        Assert.NotNull(snap);
+        Assert.Equal(CustomParameterKind.Number, snap.State.CustomValueKinds["PuntosLocal"]);
+
+        // The App adds and removes custom fields on the UI thread while frames are being read.
+        var extra = new FieldRoiConfig { Field = ScoreboardFieldType.Custom, CustomKey = "Extra", X = 0.3, Y = 0.5, Width = 0.1, Height = 0.2 };
+        var end = DateTime.UtcNow.AddSeconds(2);
+        while (DateTime.UtcNow < end)
+        {
+            p.Fields.Add(extra);
+            Thread.Sleep(1);
+            p.Fields.Remove(extra);
+        }
+        long seq = h.WaitFor(_ => true)!.State.FrameSequence;
+        Assert.NotNull(h.WaitFor(s => s.State.FrameSequence > seq, Timeout));
+    }
+
+    [Fact]
+    public void LearnedGlyphsDecideTheReadingAndTheCatalogCanBeEdited()
+    {
+        var p = Profile(VideoSourceKind.SimulatorLedArena);
+        using var h = new PipelineHarness(p);
+        var c = h.Coordinator;
+        c.OcrEngine.InspectedField = ScoreboardFieldType.Period;
+        h.Start();
+
+        // The simulator shows period 4.
+        Assert.NotNull(h.WaitFor(s => Raw(s, ScoreboardFieldType.Period).Value == 4, Timeout));
+        Assert.True(c.LearnCurrentInspectedDigit(4));
+        var sample = Assert.Single(c.GetLearnedCharactersSnapshot());
+        Assert.Equal(4, sample.Digit);
+        Assert.Equal(384, sample.Mask16x24.Length);
+
+        Assert.True(c.UpdateLearnedCharacterValue(sample.Id, 7));
+        Assert.NotNull(h.WaitFor(s => Raw(s, ScoreboardFieldType.Period).Value == 7, Timeout));
+        Assert.NotNull(h.WaitFor(s => s.State.Period == 7, Timeout));
+
+        // Label -1: "not a digit", so the period box reads blank.
+        Assert.True(c.UpdateLearnedCharacterValue(sample.Id, -1));
+        Assert.NotNull(h.WaitFor(s => Raw(s, ScoreboardFieldType.Period) is { IsBlank: true, Value: null }, Timeout));
+
+        // Glyphs captured from the live frame are unverified; clearing those keeps the relabelled one.
+        int captured = c.CaptureVisibleCharactersNow(onlyInspectedField: false);
+        Assert.True(captured > 0);
+        Assert.Equal(captured + 1, c.GetLearnedCharactersSnapshot().Count);
+        Assert.Equal(captured, c.ClearUnverifiedLearnedCharacters());
+        Assert.Equal(sample.Id, Assert.Single(c.GetLearnedCharactersSnapshot()).Id);
+
+        Assert.True(c.DeleteLearnedCharacter(sample.Id));
+        Assert.False(c.DeleteLearnedCharacter(sample.Id));
+        Assert.Empty(p.LearnedGlyphs);
+        Assert.NotNull(h.WaitFor(s => Raw(s, ScoreboardFieldType.Period).Value == 4, Timeout));
+    }
+
+    [Fact]
+    public void AnchorReferenceNeedsAPreviewFrameAndContrastAndRestoreBringsTheQuadBack()
+    {
+        var p = Profile(VideoSourceKind.SimulatorLedArena);
+        // First a plain stretch of the board, left of the period digit (board units).
+        p.Anchor.X = 0.2; p.Anchor.Y = 0.42; p.Anchor.Width = 0.05; p.Anchor.Height = 0.05;
+        using var h = new PipelineHarness(p);
+        var c = h.Coordinator;
+
+        Assert.False(c.CaptureAnchorReference(out var message));
+        Assert.False(string.IsNullOrEmpty(message));
+        Assert.False(c.RestoreAnchorBaseQuad());
+
+        h.Start();
+        Assert.NotNull(h.WaitFor(s => s.FullPreviewBgra != null, Timeout));
+        Assert.False(c.CaptureAnchorReference(out message));
+        Assert.False(p.Anchor.Enabled);
+
+        // The clock's colon, between the minute and second digits.
+        p.Anchor.X = 0.46; p.Anchor.Y = 0.14; p.Anchor.Width = 0.035; p.Anchor.Height = 0.2;
+        Assert.True(c.CaptureAnchorReference(out message), message);
+        Assert.True(p.Anchor.Enabled);
+        var baseQuad = (p.QuadTopLeft, p.QuadTopRight, p.QuadBottomRight, p.QuadBottomLeft);
+
+        c.StopCapture();
+        p.QuadTopLeft = new(0.2, 0.2);
+        p.QuadBottomRight = new(0.8, 0.9);
+        Assert.True(c.RestoreAnchorBaseQuad());
+        Assert.Equal(baseQuad, (p.QuadTopLeft, p.QuadTopRight, p.QuadBottomRight, p.QuadBottomLeft));
+    }
+}
