@@ -79,8 +79,11 @@ public class VmixOutputTests
 
         // A refused function shows vMix's answer.
         o.VmixTitleInput = "NoExiste";
-        d.EnqueueIfNeeded(state, o, timing, forceSend: true);
-        Assert.True(StandIns.Poll(() => d.VmixTcpStatus.Contains("error 500: Input not found: NoExiste")), d.VmixTcpStatus);
+        Assert.True(StandIns.Poll(() =>
+        {
+            d.EnqueueIfNeeded(state, o, timing, forceSend: true);
+            return d.VmixTcpStatus.Contains("error 500: Input not found: NoExiste");
+        }), d.VmixTcpStatus);
     }
 
     /// <summary>Whether the stand-in's title shows the state as the default title map lays it out.</summary>
