@@ -84,6 +84,21 @@ public class VmixOutputTests
             d.EnqueueIfNeeded(state, o, timing, forceSend: true);
             return d.VmixTcpStatus.Contains("error 500: Input not found: NoExiste");
         }), d.VmixTcpStatus);
+
+        // A row the title refuses for good does not hold back a later field's change.
+        o.VmixTitleInput = "Scoreboard";
+        o.VmixTitleMap["period"] = "NoSuchField.Text";
+        Assert.True(StandIns.Poll(() =>
+        {
+            d.EnqueueIfNeeded(state, o, timing, forceSend: true);
+            return d.VmixTcpStatus.Contains("no such field: NoSuchField.Text");
+        }), d.VmixTcpStatus);
+        state.HomeTimeouts = 1;
+        Assert.True(StandIns.Poll(() =>
+        {
+            d.EnqueueIfNeeded(state, o, timing);
+            return hosts.Vmix.GetField("Scoreboard", "HomeTimeouts.Text")?.Value == "1";
+        }, 3000), d.VmixTcpStatus);
     }
 
     /// <summary>Whether the stand-in's title shows the state as the default title map lays it out.</summary>

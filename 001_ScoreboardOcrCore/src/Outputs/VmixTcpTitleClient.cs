@@ -535,7 +535,6 @@ public sealed class VmixTcpTitleClient : IDisposable
                     var errBody = await resp.Content.ReadAsStringAsync(ct);
                     LastStatus = $"vMix HTTP :{httpPort} error {(int)resp.StatusCode}: {errBody.Trim()}";
                     _httpFallbackConnected = false;
-                    _lastPushedValues.Clear(); _forceFullSyncNext = true; // lo no entregado se reenvía
                     return;
                 }
             }
@@ -551,7 +550,8 @@ public sealed class VmixTcpTitleClient : IDisposable
             // Timeouts and connection errors end up here; the fallback counts as disconnected
             // until a later batch succeeds, and that batch resends every mapped field.
             _httpFallbackConnected = false;
-            _lastPushedValues.Clear(); _forceFullSyncNext = true;
+            _lastPushedValues.Clear();
+            _forceFullSyncNext = true;
             LastStatus = $"Error HTTP vMix {host}:{httpPort}: {ex.Message}";
         }
     }
