@@ -83,6 +83,7 @@ namespace ScoreboardOcr.App.Localization
             {
                 ("Live ScoreBoard OCR — Blackmagic / NDI / OMT 50-60fps → vMix GT, CharacterWorks & XML (torveza.com)", "Live ScoreBoard OCR — Blackmagic / NDI / OMT 50-60fps → vMix GT, CharacterWorks & XML (torveza.com)"),
                 ("Licencia — Live ScoreBoard OCR (torveza.com)", "License — Live ScoreBoard OCR (torveza.com)"),
+                ("Activación de Licencia", "License Activation"),
                 ("SIN LICENCIA", "UNLICENSED"),
                 ("torveza.com/live_scoreboard_ocr · Activa tu licencia o prueba gratis 7 minutos.", "torveza.com/live_scoreboard_ocr · Activate your license or try free for 7 minutes."),
                 ("ID DE ESTE ORDENADOR (necesario si compras o activas offline)", "THIS COMPUTER HARDWARE ID (needed for purchase or offline activation)"),
