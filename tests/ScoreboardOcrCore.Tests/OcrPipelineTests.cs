@@ -105,6 +105,13 @@ public class OcrPipelineTests
         }
         long seq = h.WaitFor(_ => true)!.State.FrameSequence;
         Assert.NotNull(h.WaitFor(s => s.State.FrameSequence > seq, Timeout));
+
+        // A box at the bottom-right edge of the smallest board ("Aplicar Resize" allows 160×80) is
+        // read with the size that remains.
+        p.RectifiedWidth = 160;
+        p.RectifiedHeight = 80;
+        p.Fields.Add(new FieldRoiConfig { Field = ScoreboardFieldType.Custom, CustomKey = "Borde", X = 0.98, Y = 0.98, Width = 0.1, Height = 0.1 });
+        Assert.NotNull(h.WaitFor(s => s.RectifiedWidth == 160 && s.RawReadings.Any(r => r.CustomKey == "Borde"), Timeout));
     }
 
     [Fact]
@@ -123,6 +130,14 @@ public class OcrPipelineTests
         Assert.Equal(4, sample.Digit);
         Assert.Equal(384, sample.Mask16x24.Length);
 
+        // A loaded profile whose unverified glyph carries a wrong label does not change the reading.
+        p.LearnedGlyphs[0].Digit = 7;
+        p.LearnedGlyphs[0].IsUserVerified = false;
+        c.LoadProfile(p, restartSource: false);
+        long seq = h.WaitFor(_ => true)!.State.FrameSequence;
+        Assert.Equal(4, Raw(h.WaitFor(s => s.State.FrameSequence > seq + 5, Timeout)!, ScoreboardFieldType.Period).Value);
+
+        // Relabelled by the user, the same glyph decides.
         Assert.True(c.UpdateLearnedCharacterValue(sample.Id, 7));
         Assert.NotNull(h.WaitFor(s => Raw(s, ScoreboardFieldType.Period).Value == 7, Timeout));
         Assert.NotNull(h.WaitFor(s => s.State.Period == 7, Timeout));
@@ -142,6 +157,13 @@ public class OcrPipelineTests
         Assert.False(c.DeleteLearnedCharacter(sample.Id));
         Assert.Empty(p.LearnedGlyphs);
         Assert.NotNull(h.WaitFor(s => Raw(s, ScoreboardFieldType.Period).Value == 4, Timeout));
+
+        // A lamp field has no digit to learn: the period's last digit is not taken in its place.
+        c.OcrEngine.InspectedField = ScoreboardFieldType.HomeBonus;
+        seq = h.WaitFor(_ => true)!.State.FrameSequence;
+        Assert.NotNull(h.WaitFor(s => s.State.FrameSequence > seq + 1, Timeout));
+        Assert.False(c.LearnCurrentInspectedDigit(3));
+        Assert.Empty(p.LearnedGlyphs);
     }
 
     [Fact]

@@ -3,9 +3,9 @@
  * projects the mask onto its columns, cuts it at empty columns, shrinks every run to its lit
  * pixels and drops ':' and '.' blobs, logos and small noise, so a separator is left in the gap
  * between boxes for the clock path to find. Classification turns a box into the 16×24 features
- * and thumbnail, then asks three judges: the learned glyphs (a close match wins, and one labelled
- * −1 means "not a digit"), a seven-segment decode of the box and the built-in templates. The
- * region's recognition mode decides which of the last two leads.
+ * and thumbnail, then asks three judges: the learned glyphs the user verified (a close match wins,
+ * and one labelled −1 means "not a digit"), a seven-segment decode of the box and the built-in
+ * templates. The region's recognition mode decides which of the last two leads.
  */
 using ScoreboardOcr.Core.Models;
 
@@ -88,7 +88,8 @@ public sealed partial class DualScoreboardOcrEngine
     }
 
     /// <summary>
-    /// Reads one box. Learned glyphs at or above NovelGlyphSimilarityThreshold win outright. Then
+    /// Reads one box. Learned glyphs the user verified, at or above NovelGlyphSimilarityThreshold,
+    /// win outright; unverified ones serve only the duplicate check. Then
     /// LedSevenSegment trusts the segment decode first, GraphicFont the templates, and AutoHybrid
     /// takes the templates unless the decode names a digit whose template score nearly ties the
     /// best. Similarity is the winning score clamped to [0, 1]; a box under MinDigitSimilarity, or
@@ -105,14 +106,15 @@ public sealed partial class DualScoreboardOcrEngine
 
         var (features, thumb) = Extract16x24FeaturesAndThumbnail(mask, w, box.MinX, box.MinY, box.Width, box.Height);
 
-        // 1) Glifos aprendidos: el más parecido manda si supera el umbral de novedad.
+        // 1) Glifos aprendidos y verificados: el más parecido manda si supera el umbral de novedad.
         if (_customTemplates.Count > 0)
         {
             var bipolar = BuildBipolarVector(thumb);
             int learnedDigit = -1;
             float learnedBest = float.MinValue;
-            foreach (var (_, digit, _, vec) in _customTemplates)
+            foreach (var (_, digit, isVerified, vec) in _customTemplates)
             {
+                if (!isVerified) continue;
                 float sim = DotProduct(bipolar, vec);
                 if (sim > learnedBest)
                 {

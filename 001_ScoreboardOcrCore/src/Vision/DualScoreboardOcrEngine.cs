@@ -75,7 +75,8 @@ public sealed partial class DualScoreboardOcrEngine
     public int InspectedWidth { get; private set; }
     public int InspectedHeight { get; private set; }
 
-    // Vector 16x24 y miniatura del último dígito del campo inspeccionado.
+    // Vector 16x24 y miniatura del último dígito del campo inspeccionado en la última trama
+    // (null si ese campo no dio ninguna caja de dígito).
     public float[]? LastInspectedDigitFeatures { get; private set; }
     public byte[]? LastInspectedDigitMask { get; private set; }
 
@@ -150,6 +151,8 @@ public sealed partial class DualScoreboardOcrEngine
         // persist the profile when it comes back true.
         newGlyphsAutoAdded = false;
         _lastFrameGlyphs.Clear();
+        LastInspectedDigitFeatures = null;
+        LastInspectedDigitMask = null;
         var readings = new List<RawFieldReading>(profile.Fields.Count);
 
         // A buffer smaller than boardW × boardH × 4 bytes yields an empty list, and no region is
@@ -220,10 +223,10 @@ public sealed partial class DualScoreboardOcrEngine
         int rx = Math.Clamp((int)Math.Round(roi.X * boardW), 0, boardW - 2);
         // Fractional coordinates become pixels. Example: boardW 1000 with X 0.1 and Width 0.2
         // gives rx 100 and rw 200. The origin is kept at least 2 pixels from the far edge, and
-        // size is limited to what remains.
+        // size is at least 4 pixels but limited to what remains, even when that is less.
         int ry = Math.Clamp((int)Math.Round(roi.Y * boardH), 0, boardH - 2);
-        int rw = Math.Clamp((int)Math.Round(roi.Width * boardW), 4, boardW - rx);
-        int rh = Math.Clamp((int)Math.Round(roi.Height * boardH), 4, boardH - ry);
+        int rw = Math.Min(Math.Max((int)Math.Round(roi.Width * boardW), 4), boardW - rx);
+        int rh = Math.Min(Math.Max((int)Math.Round(roi.Height * boardH), 4), boardH - ry);
         int area = rw * rh;
 
         // 2) Buffer de escala de grises + extracción de canal.
