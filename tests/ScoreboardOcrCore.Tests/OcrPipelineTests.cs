@@ -1,13 +1,17 @@
 using ScoreboardOcr.Core.Capture;
+using System.Runtime.InteropServices;
 using ScoreboardOcr.Core.Engine;
+using ScoreboardOcr.Core.Logic;
 using ScoreboardOcr.Core.Models;
+using ScoreboardOcr.Core.Vision;
 using Xunit;
 
 namespace ScoreboardOcrCore.Tests;
 
 /// <summary>
 /// Reads the simulator's board through the coordinator: digits, clocks, custom fields, the learned
-/// glyph catalog and the anchor reference.
+/// glyph catalog and the anchor reference; also the shot-clock logic, the simulator's teardown and
+/// the anchor's whole-frame scan on their own.
 /// </summary>
 public class OcrPipelineTests
 {
@@ -78,6 +82,42 @@ public class OcrPipelineTests
     }
 
     [Fact]
+    public void RunningShotClockKeepsRunningWhenItsTimerTurnsTheSecondWithTheDigits()
+    {
+        // The operator set 21.5; the board runs from there and the digits are read on every frame
+        // at 50 fps.
+        var logic = new HybridClockAndSanityEngine();
+        var cfg = new TimingAndSanityConfig();
+        logic.ApplyManualOverride(s => { s.ShotClock = 21; s.ShotClockTenths = 5; });
+        for (int k = 0; k <= 150; k++)
+        {
+            double t = k / 50.0;
+            int shown = (int)Math.Floor(21.5 - t);
+            var state = logic.Update(new[] { new RawFieldReading(ScoreboardFieldType.ShotClock, shown, 1f, 0f, false) }, cfg, t);
+            if (k > 25) Assert.True(state.IsShotClockRunning, $"stopped at {t:0.00} s showing {shown}");
+        }
+    }
+
+    [Fact]
+    public void SimulatorDisposeWaitsForASlowFrameHandler()
+    {
+        var sim = new SimulatorCaptureSource();
+        using var inHandler = new ManualResetEventSlim();
+        bool handlerDone = false;
+        sim.FrameArrived += _ =>
+        {
+            inHandler.Set();
+            Thread.Sleep(600);
+            Volatile.Write(ref handlerDone, true);
+        };
+        sim.Start();
+        Assert.True(inHandler.Wait(Timeout));
+        // The frame buffers may be freed only once the handler is done with them.
+        sim.Dispose();
+        Assert.True(Volatile.Read(ref handlerDone));
+    }
+
+    [Fact]
     public void CustomNumberFieldReadsLikeTheBuiltInOneAndFieldsMayChangeWhileCapturing()
     {
         var p = Profile(VideoSourceKind.SimulatorLedArena);
@@ -105,6 +145,18 @@ public class OcrPipelineTests
         }
         long seq = h.WaitFor(_ => true)!.State.FrameSequence;
         Assert.NotNull(h.WaitFor(s => s.State.FrameSequence > seq, Timeout));
+
+        // A timer box over the shot clock and its tenths reads seconds with a decimal; its value is
+        // the whole seconds.
+        p.Fields.Add(new FieldRoiConfig
+        {
+            Field = ScoreboardFieldType.Custom, CustomKey = "Posesion", CustomKind = CustomParameterKind.ClockTimer,
+            X = 0.415, Y = 0.48, Width = 0.218, Height = 0.28
+        });
+        var timer = h.WaitFor(s => s.RawReadings.Any(r => r.CustomKey == "Posesion" && r.ClockIsSubMinute == true && r.ClockSeconds >= 10), Timeout);
+        Assert.NotNull(timer);
+        var reading = timer.RawReadings.First(r => r.CustomKey == "Posesion");
+        Assert.Equal(reading.ClockSeconds, reading.Value);
 
         // A box at the bottom-right edge of the smallest board ("Aplicar Resize" allows 160×80) is
         // read with the size that remains.
@@ -195,5 +247,47 @@ public class OcrPipelineTests
         p.QuadBottomRight = new(0.8, 0.9);
         Assert.True(c.RestoreAnchorBaseQuad());
         Assert.Equal(baseQuad, (p.QuadTopLeft, p.QuadTopRight, p.QuadBottomRight, p.QuadBottomLeft));
+    }
+
+    [Fact]
+    public void SmallAnchorIsFoundAgainByTheWholeFrameScanAfterAPan()
+    {
+        // A small sign of three bars, 0.05 by 0.06 of a 640x360 frame, that the camera's pan moves
+        // from (0.3, 0.3) to (0.6, 0.55); the board's region is the whole frame.
+        const int W = 640, H = 360;
+        byte[] Frame(double x0, double y0)
+        {
+            var px = new byte[W * H * 4];
+            int bx = (int)(x0 * W), by = (int)(y0 * H), bw = 32, bh = 22;
+            for (int y = 0; y < bh; y++)
+                for (int x = 0; x < bw; x++)
+                {
+                    bool lit = x < 6 || (x >= 13 && x < 19) || (x >= 26 && y < 11);
+                    int i = ((by + y) * W + bx + x) * 4;
+                    px[i] = px[i + 1] = px[i + 2] = lit ? (byte)230 : (byte)30;
+                }
+            return px;
+        }
+        bool Run(byte[] px, Func<RawVideoFrame, bool> call)
+        {
+            var pin = GCHandle.Alloc(px, GCHandleType.Pinned);
+            try
+            {
+                return call(new RawVideoFrame { Data = pin.AddrOfPinnedObject(), Width = W, Height = H, Stride = W * 4, PixelFormat = RawPixelFormat.Bgra32 });
+            }
+            finally { pin.Free(); }
+        }
+        var p = new ScoreboardProfile { QuadTopLeft = new(0, 0), QuadTopRight = new(1, 0), QuadBottomRight = new(1, 1), QuadBottomLeft = new(0, 1) };
+        p.Anchor.X = 0.3; p.Anchor.Y = 0.3; p.Anchor.Width = 0.05; p.Anchor.Height = 0.06;
+        var tracker = new StaticAnchorTracker();
+        Assert.True(Run(Frame(0.3, 0.3), f => tracker.CaptureReferenceFromFullFrame(in f, p, out _)));
+
+        var panned = Frame(0.6, 0.55);
+        for (int i = 0; i < 8 && tracker.TotalCorrections == 0; i++)
+            Run(panned, f => tracker.TrackInFullFrameAndAdjustQuad(in f, p));
+
+        Assert.Equal(1, tracker.GlobalRecoveries);
+        Assert.Equal(0.3, p.QuadTopLeft.X, 2);
+        Assert.Equal(0.25, p.QuadTopLeft.Y, 2);
     }
 }

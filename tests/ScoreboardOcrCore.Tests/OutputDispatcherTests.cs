@@ -1,11 +1,15 @@
 /*
  * The coordinator's UDP, XML file, HTTP XML/key-value feed and CharacterWorks outputs against the
- * host stand-ins on loopback, with a KeyMap rename, and the licence block that stops them all.
+ * host stand-ins on loopback, with a KeyMap rename, and the licence block that stops them all; the
+ * feed goes on serving after a client leaves mid-answer.
  */
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Xml.Linq;
 using ScoreboardOcr.Core.Models;
+using ScoreboardOcr.Core.Outputs;
 using Xunit;
 
 namespace ScoreboardOcrCore.Tests;
@@ -77,6 +81,41 @@ public class OutputDispatcherTests
         {
             if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
         }
+    }
+
+    [Fact]
+    public void HttpFeedKeepsServingAfterAClientLeavesMidAnswer()
+    {
+        var port = StandIns.FreePort();
+        var o = new OutputConfig { EnableUdpKeyValue = false, EnableXmlFile = false, EnableHttpXmlEndpoint = true, HttpXmlPort = port };
+        var timing = new TimingAndSanityConfig();
+        var state = new ScoreboardState { HomeScore = 52 };
+        state.CustomValues["notas"] = new string('x', 16 << 20); // far more than the socket buffers hold
+        using var d = new ScoreboardOutputDispatcher();
+        d.EnqueueIfNeeded(state, o, timing, forceSend: true);
+
+        // A client reads the start of the answer, then resets the connection.
+        Assert.True(StandIns.Poll(() =>
+        {
+            using var c = new TcpClient { ReceiveBufferSize = 4096, LingerState = new LingerOption(true, 0) };
+            try
+            {
+                c.Connect(IPAddress.Loopback, port);
+                c.GetStream().Write("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"u8);
+                return c.GetStream().Read(new byte[64]) > 0;
+            }
+            catch (IOException) { return false; }
+            catch (SocketException) { return false; }
+        }));
+
+        state.CustomValues.Clear();
+        d.EnqueueIfNeeded(state, o, timing, forceSend: true);
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        Assert.True(StandIns.Poll(() =>
+        {
+            var xml = XElement.Parse(http.GetStringAsync($"http://localhost:{port}/").GetAwaiter().GetResult());
+            return xml.Element("notas") is null && xml.Element("home")?.Value == "52";
+        }, 10000));
     }
 
     private static Dictionary<string, string> KeyValues(string text) =>

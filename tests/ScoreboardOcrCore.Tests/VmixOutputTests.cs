@@ -85,7 +85,8 @@ public class VmixOutputTests
             return d.VmixTcpStatus.Contains("error 500: Input not found: NoExiste");
         }), d.VmixTcpStatus);
 
-        // A row the title refuses for good does not hold back a later field's change.
+        // A row the title refuses for good does not hold back a later field's change, not even one
+        // that changes in the same batch.
         o.VmixTitleInput = "Scoreboard";
         o.VmixTitleMap["period"] = "NoSuchField.Text";
         Assert.True(StandIns.Poll(() =>
@@ -93,6 +94,7 @@ public class VmixOutputTests
             d.EnqueueIfNeeded(state, o, timing, forceSend: true);
             return d.VmixTcpStatus.Contains("no such field: NoSuchField.Text");
         }), d.VmixTcpStatus);
+        state.Period = 4;
         state.HomeTimeouts = 1;
         Assert.True(StandIns.Poll(() =>
         {

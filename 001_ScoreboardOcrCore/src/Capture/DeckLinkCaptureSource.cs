@@ -264,8 +264,9 @@ public sealed class DeckLinkCaptureSource : IVideoCaptureSource, IDisposable, ID
 
     public void Start()
     {
-        // Calling Start while capture is running does nothing.
-        if (IsRunning)
+        // Calling Start while capture is running, or while its host thread is still alive, does
+        // nothing.
+        if (IsRunning || _mtaHostThread is { IsAlive: true })
         {
             return;
         }

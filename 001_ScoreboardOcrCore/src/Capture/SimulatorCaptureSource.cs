@@ -718,9 +718,11 @@ public sealed class SimulatorCaptureSource : IVideoCaptureSource
 
     public void Dispose()
     {
+        var loop = _thread;
         Stop();
-        // Buffers are freed after Stop and set to zero, so a second Dispose does not free them
-        // again.
+        // The buffers are freed only once the loop has ended, however long a frame handler takes,
+        // and set to zero, so a second Dispose does not free them again.
+        if (loop != Thread.CurrentThread) loop?.Join();
         if (_frameBuffer != IntPtr.Zero)
         {
             Marshal.FreeHGlobal(_frameBuffer);

@@ -959,14 +959,17 @@ public sealed class HybridClockAndSanityEngine
         }
 
         // While running, the internal shot time drops and the shown whole seconds follow it one
-        // step at a time. A drop of more than one second within a frame leaves ShotClock
-        // unchanged.
+        // step at a time, each step counting as a whole tick. A drop of more than one second
+        // within a frame leaves ShotClock unchanged.
         if (_state.IsShotClockRunning && cfg.UseInternalShotClockTimer && dt > 0)
         {
             _internalShotTimeSec = Math.Max(0.0, _internalShotTimeSec - dt);
             int whole = Math.Clamp((int)Math.Floor(_internalShotTimeSec), 0, 99);
             if (whole == _state.ShotClock - 1 && whole >= 0)
+            {
                 _state.ShotClock = whole;
+                _lastShotWholeTickTimeSec = nowSec;
+            }
         }
 
         if (shot.Value is >= 0 and <= 99)

@@ -181,9 +181,9 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
     public static string BuildXmlPayload(ScoreboardState s, OutputConfig cfg, TimingAndSanityConfig timing)
     {
         // Builds an element name from the mapped name by trimming it and keeping only letters,
-        // digits, '_' and '-'. It falls back to the id if nothing is left or the result starts
-        // with a digit. Example: "Home Score!" becomes HomeScore, while "24s" for shotclock falls
-        // back to shotclock.
+        // digits, '_' and '-'. It falls back to the id, encoded as an XML name, if nothing is left
+        // or the result starts with a digit. Example: "Home Score!" becomes HomeScore, while "24s"
+        // for shotclock falls back to shotclock.
         string Tag(string id)
         {
             string raw = cfg.KeyMap.TryGetValue(id, out var val) && !string.IsNullOrWhiteSpace(val) ? val.Trim() : id;
@@ -192,7 +192,7 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
             {
                 if (char.IsLetterOrDigit(c) || c == '_' || c == '-') sb.Append(c);
             }
-            if (sb.Length == 0 || char.IsDigit(sb[0])) return id;
+            if (sb.Length == 0 || char.IsDigit(sb[0])) return System.Xml.XmlConvert.EncodeLocalName(id);
             return sb.ToString();
         }
 
@@ -396,9 +396,9 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
                     }
                     catch 
                     { 
-                        // Any failure, including GetContextAsync throwing after the listener is
-                        // stopped, ends this loop.
-                        break; 
+                        // A client that goes away mid-answer fails only its own request; the loop
+                        // ends once the listener is stopped and GetContextAsync throws.
+                        if (!listener.IsListening) break; 
                     }
                 }
             });

@@ -32,8 +32,8 @@ public sealed class VmixTcpTitleClient : IDisposable
     private TcpClient? _client;
     private NetworkStream? _stream;
     /// <summary>
-    /// Host and port of the current socket; a push to a different pair drops the socket before
-    /// reconnecting.
+    /// Host and port of the current socket or of the last connect attempt; a push to a different
+    /// pair drops the socket before reconnecting.
     /// </summary>
     private string _connectedHost = string.Empty;
     private int _connectedPort;
@@ -502,8 +502,9 @@ public sealed class VmixTcpTitleClient : IDisposable
             // con cada comando — pero ya con referencia cached de cliente + diff, así
             // que típicamente solo van 1-3 comandos por tick en steady state.
             var lines = payload.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-            // Each command line becomes one GET, sent in order; the loop stops at the first
-            // non-success status.
+            // Each command line becomes one GET, sent in order; a non-success status does not stop
+            // the lines after it, which are already in the cache.
+            var refused = false;
             foreach (var line in lines)
             {
                 // Only lines that start with "FUNCTION " become requests.
@@ -535,11 +536,12 @@ public sealed class VmixTcpTitleClient : IDisposable
                     var errBody = await resp.Content.ReadAsStringAsync(ct);
                     LastStatus = $"vMix HTTP :{httpPort} error {(int)resp.StatusCode}: {errBody.Trim()}";
                     _httpFallbackConnected = false;
-                    return;
+                    refused = true;
                 }
             }
 
             // Totals, preview and the connected flag update only when every line succeeded.
+            if (refused) return;
             TotalCommandsSent += cmdCount;
             LastCommandsPreview = payload;
             _httpFallbackConnected = true;
@@ -558,34 +560,37 @@ public sealed class VmixTcpTitleClient : IDisposable
 
     private async Task<bool> TryConnectAsync(string host, int port, CancellationToken ct)
     {
+        // With Nagle off, small command batches leave at once instead of waiting to be
+        // coalesced.
+        var client = new TcpClient
+        {
+            NoDelay = true, // disable Nagle — cada comando va al wire ya
+        };
         try
         {
-            // With Nagle off, small command batches leave at once instead of waiting to be
-            // coalesced.
-            var client = new TcpClient
-            {
-                NoDelay = true, // disable Nagle — cada comando va al wire ya
-            };
-
             // Timeout de connect 400ms para no trabar el loop OCR.
             using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The linked token aborts the connect after 400 ms or when the caller's token fires,
             // whichever comes first.
             connectCts.CancelAfter(400);
 
-            await client.ConnectAsync(host, port, connectCts.Token);
-            // Fields are assigned only after ConnectAsync returns, so a failed connect leaves
-            // _client and _stream unchanged.
-            _client = client;
-            _stream = client.GetStream();
+            // The target is recorded before connecting, so the ticks after a failed attempt do
+            // not take it for a new destination.
             _connectedHost = host;
             _connectedPort = port;
+            await client.ConnectAsync(host, port, connectCts.Token);
+            // The socket fields are assigned only after ConnectAsync returns, so a failed connect
+            // leaves _client and _stream unchanged.
+            _client = client;
+            _stream = client.GetStream();
             LastStatus = $"Conectado a vMix {host}:{port}";
             return true;
         }
         catch (Exception ex)
         {
-            // The exception message is shown to the user through the status.
+            // The exception message is shown to the user through the status; the unused socket
+            // is released.
+            client.Dispose();
             LastStatus = $"Sin conexión con vMix {host}:{port} ({ex.Message})";
             return false;
         }
@@ -608,7 +613,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                 var n = _stream.Read(_drainBuf, 0, _drainBuf.Length);
                 // A zero-byte read means the peer closed the connection, so the loop stops.
                 if (n <= 0) break;
-                sbResp = Encoding.UTF8.GetString(_drainBuf, 0, n);
+                sbResp += Encoding.UTF8.GetString(_drainBuf, 0, n);
             }
         }
         catch

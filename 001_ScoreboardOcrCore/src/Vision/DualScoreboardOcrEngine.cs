@@ -776,7 +776,7 @@ public sealed partial class DualScoreboardOcrEngine
             ExportInspectionPreview(mask, w, h, glyphs, lastGapCenterX);
         }
 
-        int compositeValue = isSeconds ? ticLitInSecond : (mm * 100) + ssOrWhole;
+        int compositeValue = isSeconds ? ssOrWhole : (mm * 100) + ssOrWhole;
 
         return new RawFieldReading(
             roi.Field,

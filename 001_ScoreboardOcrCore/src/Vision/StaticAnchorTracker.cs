@@ -642,10 +642,10 @@ public sealed class StaticAnchorTracker
         // Skipped when the reduced copy already belongs to this exact array.
         if (_cachedTplSourceRef == fineTpl && _coarseTplBuf.Length > 0) return;
 
-        // Sized from the reference box on the coarse grid and clamped to 8..36 by 5..20; a box 0.1
-        // by 0.08 of the frame gives 13x6.
-        _coarseTplW = Math.Clamp((int)Math.Round(refW * CoarseGridW), 8, 36);
-        _coarseTplH = Math.Clamp((int)Math.Round(refH * CoarseGridH), 5, 20);
+        // Sized from the reference box on the coarse grid and capped at 36x20; a box 0.1 by 0.08 of
+        // the frame gives 13x6. One under 6x4 keeps its size and the whole-frame scan refuses it.
+        _coarseTplW = Math.Clamp((int)Math.Round(refW * CoarseGridW), 1, 36);
+        _coarseTplH = Math.Clamp((int)Math.Round(refH * CoarseGridH), 1, 20);
 
         _coarseTplBuf = new byte[_coarseTplW * _coarseTplH];
 
