@@ -451,11 +451,12 @@ public partial class MainWindow : Window
                 _roiMoveOrig.Add((i, col.X, col.Y));
                 // The tightest bound wins. Example: boxes at X = 0.2 (W 0.3) and X = 0.6 (W 0.3)
                 // give min = max(-0.2, -0.6) = -0.2 and max = min(0.5, 0.1) = 0.1, so the group
-                // can move 0.2 left and 0.1 right.
+                // can move 0.2 left and 0.1 right. As for one box, Math.Max(0, …) keeps a box that
+                // already sticks out past the edge from giving a negative upper bound.
                 _roiMoveMinDx = Math.Max(_roiMoveMinDx, -col.X);
-                _roiMoveMaxDx = Math.Min(_roiMoveMaxDx, 1 - col.Width - col.X);
+                _roiMoveMaxDx = Math.Min(_roiMoveMaxDx, Math.Max(0, 1 - col.Width - col.X));
                 _roiMoveMinDy = Math.Max(_roiMoveMinDy, -col.Y);
-                _roiMoveMaxDy = Math.Min(_roiMoveMaxDy, 1 - col.Height - col.Y);
+                _roiMoveMaxDy = Math.Min(_roiMoveMaxDy, Math.Max(0, 1 - col.Height - col.Y));
             }
             // No enabled boxes means there is nothing to move, so the drag is not started and the
             // mouse is not captured.

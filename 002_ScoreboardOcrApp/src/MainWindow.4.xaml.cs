@@ -339,13 +339,13 @@ public partial class MainWindow : Window
         if (_suppressUiEvents) return;
         // Index 1 means 50 fps; any other index, including -1, means 60.
         _coordinator.Profile.PreferredFps = CmbFps.SelectedIndex == 1 ? 50 : 60;
-        // A running simulator changes its rate in place; any other source goes through
-        // StartCapture again.
+        // A running simulator changes its rate in place; any other active source goes through
+        // StartCapture again, and with capture stopped the rate waits for the next start.
         if (_coordinator.ActiveCaptureSource is SimulatorCaptureSource sim)
         {
             sim.SetTargetFps(_coordinator.Profile.PreferredFps);
         }
-        else
+        else if (_coordinator.ActiveCaptureSource is not null)
         {
             _coordinator.StartCapture();
         }

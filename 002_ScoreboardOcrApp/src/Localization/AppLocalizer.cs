@@ -388,15 +388,17 @@ namespace ScoreboardOcr.App.Localization
             // end.
             switch (node)
             {
+                // SetCurrentValue changes the shown text but keeps any binding on the property, so
+                // data-bound text goes on following its source.
                 case Window w:
-                    w.Title = TranslateExact(w.Title);
+                    w.SetCurrentValue(Window.TitleProperty, TranslateExact(w.Title));
                     break;
 
                 case TextBlock tb:
-                    // Assigning Text replaces the whole text with a single string. Only a
+                    // Setting Text replaces the whole text with a single string. Only a
                     // TextBlock whose complete text equals a key changes; a partial match is left
                     // untouched.
-                    tb.Text = TranslateExact(tb.Text);
+                    tb.SetCurrentValue(TextBlock.TextProperty, TranslateExact(tb.Text));
                     break;
 
                 // Editable text boxes are skipped, so values the user typed are never replaced.
@@ -412,7 +414,7 @@ namespace ScoreboardOcr.App.Localization
                     // Translate string header
                     if (hc.Header is string header)
                     {
-                        hc.Header = TranslateExact(header);
+                        hc.SetCurrentValue(HeaderedContentControl.HeaderProperty, TranslateExact(header));
                     }
                     else if (hc.Header is DependencyObject headerObj)
                     {
@@ -422,7 +424,7 @@ namespace ScoreboardOcr.App.Localization
                     // Translate string content
                     if (hc.Content is string content)
                     {
-                        hc.Content = TranslateExact(content);
+                        hc.SetCurrentValue(ContentControl.ContentProperty, TranslateExact(content));
                     }
                     else if (hc.Content is not null)
                     {
@@ -437,7 +439,7 @@ namespace ScoreboardOcr.App.Localization
                     // translated and element content is walked.
                     if (cc.Content is string ccContent)
                     {
-                        cc.Content = TranslateExact(ccContent);
+                        cc.SetCurrentValue(ContentControl.ContentProperty, TranslateExact(ccContent));
                     }
                     else if (cc.Content is not null)
                     {
