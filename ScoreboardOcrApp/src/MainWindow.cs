@@ -380,7 +380,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The vMix field shown for a key: the profile's title map, else the default map (MainWindow.7).
+    /// The vMix field shown for a key: the profile's title map, else the default map (MainWindow.KeyLookup.cs).
     /// </summary>
     private static string VmixRowFor(string key, ScoreboardProfile p, Dictionary<string, string> vmixDef)
     {
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The key-value output name for a key: the profile's key map, else the key itself (MainWindow.7).
+    /// The key-value output name for a key: the profile's key map, else the key itself (MainWindow.KeyLookup.cs).
     /// </summary>
     private static string UdpKeyFor(string key, ScoreboardProfile p, Dictionary<string, string> vmixDef)
     {
