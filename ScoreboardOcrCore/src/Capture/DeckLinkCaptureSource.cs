@@ -238,7 +238,7 @@ public sealed class DeckLinkCaptureSource : IVideoCaptureSource, IDisposable, ID
                     }
                 }
             }
-            catch (System.Runtime.InteropServices.COMException comEx)
+            catch (COMException comEx)
             {
                 // The catch lets the devices found before the failure still be returned, with the
                 // HRESULT in eight hex digits in errorDetail.
@@ -479,7 +479,7 @@ public sealed class DeckLinkCaptureSource : IVideoCaptureSource, IDisposable, ID
             // Wait until Stop() signal
             _stopSignal?.Wait();
         }
-        catch (System.Runtime.InteropServices.COMException comEx)
+        catch (COMException comEx)
         {
             // HRESULT 0x80004005 adds a hint that another program may be holding the card.
             string extra = comEx.HResult == unchecked((int)0x80004005)
@@ -721,11 +721,11 @@ public sealed class DeckLinkCaptureSource : IVideoCaptureSource, IDisposable, ID
             int width = videoFrame.GetWidth();
             int height = videoFrame.GetHeight();
             int stride = videoFrame.GetRowBytes();
-            _BMDPixelFormat pfCom = videoFrame.GetPixelFormat();
+            _BMDPixelFormat cardPixelFormat = videoFrame.GetPixelFormat();
 
             // Maps the card's pixel format onto the pipeline's enum; any other format is labelled
             // UYVY 4:2:2.
-            RawPixelFormat fmt = pfCom switch
+            RawPixelFormat fmt = cardPixelFormat switch
             {
                 _BMDPixelFormat.bmdFormat8BitARGB => RawPixelFormat.Argb32,
                 _BMDPixelFormat.bmdFormat8BitYUV => RawPixelFormat.Uyvy422,
@@ -795,11 +795,11 @@ public sealed class DeckLinkCaptureSource : IVideoCaptureSource, IDisposable, ID
         // Counts this frame and, once at least half a second has passed, divides the count by the
         // elapsed time; for example, 31 frames after 0.516 s gives about 60.1 fps, and then the
         // window restarts at zero.
-        long c = Interlocked.Increment(ref _fpsFrameCounter);
+        long frameCount = Interlocked.Increment(ref _fpsFrameCounter);
         double elapsed = _fpsWatch.Elapsed.TotalSeconds;
         if (elapsed >= 0.5)
         {
-            _measuredFps = c / elapsed;
+            _measuredFps = frameCount / elapsed;
             Interlocked.Exchange(ref _fpsFrameCounter, 0L);
             _fpsWatch.Restart();
         }

@@ -93,11 +93,11 @@ public sealed class OmtCaptureSource : IVideoCaptureSource
             }
 
             // Último intento: resolución estándar de bibliotecas nativas.
-            if (NativeLibrary.TryLoad(VmxDllName, typeof(OMTReceive).Assembly, null, out var handle2))
+            if (NativeLibrary.TryLoad(VmxDllName, typeof(OMTReceive).Assembly, null, out var fallbackHandle))
             {
                 // Here the stored path is only the bare file name, because the runtime's standard
                 // search found the file.
-                _vmxHandle = handle2;
+                _vmxHandle = fallbackHandle;
                 _vmxLoadedPath = VmxDllName;
                 _vmxLoaded = true;
                 InstallResolverIfNeeded();
@@ -124,7 +124,7 @@ public sealed class OmtCaptureSource : IVideoCaptureSource
         try
         {
             NativeLibrary.SetDllImportResolver(
-                typeof(libomtnet.OMTReceive).Assembly,
+                typeof(OMTReceive).Assembly,
                 ResolveVmxDll);
         }
         catch
