@@ -299,13 +299,13 @@ public sealed class HybridClockAndSanityEngine
         // Slot 16 is a combined reading that carries minutes, seconds, tenths and a sub-minute
         // flag. When it is present, it takes precedence over the separate minute, second and
         // tenths slots 0–2.
-        bool hasFullClock = present[16] && map[16].ClockMinutes.HasValue && map[16].ClockSeconds.HasValue;
-        bool hasMinutes = present[0] && map[0].Value.HasValue;
-        bool hasSeconds = present[1] && map[1].Value.HasValue;
-        bool hasTenths = present[2] && !map[2].IsBlank;
-        RawFieldReading tenthsReading = hasTenths ? map[2] : default;
-        int? rawMinutes = hasMinutes ? map[0].Value : null;
-        int? rawSeconds = hasSeconds ? map[1].Value : null;
+        bool hasFullClock = present[(int)ScoreboardFieldType.GameClock] && map[(int)ScoreboardFieldType.GameClock].ClockMinutes.HasValue && map[(int)ScoreboardFieldType.GameClock].ClockSeconds.HasValue;
+        bool hasMinutes = present[(int)ScoreboardFieldType.Minutes] && map[(int)ScoreboardFieldType.Minutes].Value.HasValue;
+        bool hasSeconds = present[(int)ScoreboardFieldType.Seconds] && map[(int)ScoreboardFieldType.Seconds].Value.HasValue;
+        bool hasTenths = present[(int)ScoreboardFieldType.Tenths] && !map[(int)ScoreboardFieldType.Tenths].IsBlank;
+        RawFieldReading tenthsReading = hasTenths ? map[(int)ScoreboardFieldType.Tenths] : default;
+        int? rawMinutes = hasMinutes ? map[(int)ScoreboardFieldType.Minutes].Value : null;
+        int? rawSeconds = hasSeconds ? map[(int)ScoreboardFieldType.Seconds].Value : null;
         int rawSubsec = hasTenths && tenthsReading.Value.HasValue ? tenthsReading.Value.Value : -1;
         // Tenths only matter below one minute, which is judged by either the raw minutes or the
         // shown minutes being 0.
@@ -313,7 +313,7 @@ public sealed class HybridClockAndSanityEngine
 
         if (hasFullClock)
         {
-            var full = map[16];
+            var full = map[(int)ScoreboardFieldType.GameClock];
             bool rawSubMinute = full.ClockIsSubMinute.GetValueOrDefault();
             int fullMinutes = full.ClockMinutes!.Value;
             int fullSeconds = full.ClockSeconds!.Value;
@@ -432,7 +432,7 @@ public sealed class HybridClockAndSanityEngine
         else if (cfg.AutoDetectSubMinuteClockShift && hasMinutes && hasSeconds)
         {
             // Scoreboards that reuse the MM:SS digits as SS.D (or SS.hh) under one minute.
-            var secondsReading = map[1];
+            var secondsReading = map[(int)ScoreboardFieldType.Seconds];
             // left and right are the two digit pairs read in the minute and second positions. In
             // SS.D they stand for seconds and tenths or hundredths.
             int left = rawMinutes!.Value;
@@ -571,8 +571,8 @@ public sealed class HybridClockAndSanityEngine
             _internalGameTimeSec = Math.Max(0.0, _internalGameTimeSec - dt);
 
         float confidence = hasFullClock
-            ? map[16].Confidence
-            : hasMinutes && hasSeconds ? Math.Min(map[0].Confidence, map[1].Confidence) : 0f;
+            ? map[(int)ScoreboardFieldType.GameClock].Confidence
+            : hasMinutes && hasSeconds ? Math.Min(map[(int)ScoreboardFieldType.Minutes].Confidence, map[(int)ScoreboardFieldType.Seconds].Confidence) : 0f;
         // Digits outside 0–99 and 0–59, or confidence below 0.5, make the frame unreadable. A
         // running, locked clock then coasts on the internal timer.
         bool readable = rawMinutes is >= 0 and <= 99 && rawSeconds is >= 0 and <= 59 && confidence >= 0.5f;
@@ -844,8 +844,8 @@ public sealed class HybridClockAndSanityEngine
                 string raw;
                 if (hasFullClock)
                 {
-                    string fullTenths = map[16].ClockTenths?.ToString() ?? "-";
-                    raw = $"{map[16].ClockMinutes:00}:{map[16].ClockSeconds:00}.{fullTenths} [{map[16].ClockFormatHint}]";
+                    string fullTenths = map[(int)ScoreboardFieldType.GameClock].ClockTenths?.ToString() ?? "-";
+                    raw = $"{map[(int)ScoreboardFieldType.GameClock].ClockMinutes:00}:{map[(int)ScoreboardFieldType.GameClock].ClockSeconds:00}.{fullTenths} [{map[(int)ScoreboardFieldType.GameClock].ClockFormatHint}]";
                 }
                 else if (!rawMinutes.HasValue || !rawSeconds.HasValue)
                 {
@@ -878,7 +878,7 @@ public sealed class HybridClockAndSanityEngine
     {
         // When slot 3 is absent from this frame, the shot clock is shown blank and stopped at
         // once, with no confirmation.
-        if (!present[3])
+        if (!present[(int)ScoreboardFieldType.ShotClock])
         {
             _state.IsShotClockBlank = true;
             _state.IsShotClockRunning = false;
@@ -886,9 +886,9 @@ public sealed class HybridClockAndSanityEngine
             return;
         }
 
-        var shot = map[3];
-        bool hasTenthsField = present[4];
-        RawFieldReading tenthsReading = hasTenthsField ? map[4] : default;
+        var shot = map[(int)ScoreboardFieldType.ShotClock];
+        bool hasTenthsField = present[(int)ScoreboardFieldType.ShotClockTenths];
+        RawFieldReading tenthsReading = hasTenthsField ? map[(int)ScoreboardFieldType.ShotClockTenths] : default;
 
         // A blank reading while the shot clock is running may be occlusion. The flywheel is only
         // used when the game clock isn't locked or the game time exceeds the shot clock by more
@@ -1085,7 +1085,7 @@ public sealed class HybridClockAndSanityEngine
         {
             bool tenthsStalled = useTenths && _lastShotTenthsMotionSec > 0 && nowSec - _lastShotTenthsMotionSec > 0.175;
             bool secondsStalled = _lastShotWholeTickTimeSec > 0 && nowSec - _lastShotWholeTickTimeSec > 1.18;
-            bool gameClockStopped = _hasInitialClockLock && !_state.IsClockRunning && present[1]
+            bool gameClockStopped = _hasInitialClockLock && !_state.IsClockRunning && present[(int)ScoreboardFieldType.Seconds]
                 && nowSec - _lastShotWholeTickTimeSec > 0.25;
             if (tenthsStalled || secondsStalled || gameClockStopped || _internalShotTimeSec <= 0.01)
                 _state.IsShotClockRunning = false;
@@ -1125,11 +1125,11 @@ public sealed class HybridClockAndSanityEngine
         // the frame with no checks. The lock is set even when none of them were present.
         if (!_hasInitialScoreLock)
         {
-            if (present[5] && map[5].Value.HasValue) _state.HomeScore = map[5].Value!.Value;
-            if (present[6] && map[6].Value.HasValue) _state.AwayScore = map[6].Value!.Value;
-            if (present[7] && map[7].Value.HasValue) _state.HomeFouls = map[7].Value!.Value;
-            if (present[8] && map[8].Value.HasValue) _state.AwayFouls = map[8].Value!.Value;
-            if (present[9] && map[9].Value.HasValue) _state.Period = map[9].Value!.Value;
+            if (present[(int)ScoreboardFieldType.HomeScore] && map[(int)ScoreboardFieldType.HomeScore].Value.HasValue) _state.HomeScore = map[(int)ScoreboardFieldType.HomeScore].Value!.Value;
+            if (present[(int)ScoreboardFieldType.AwayScore] && map[(int)ScoreboardFieldType.AwayScore].Value.HasValue) _state.AwayScore = map[(int)ScoreboardFieldType.AwayScore].Value!.Value;
+            if (present[(int)ScoreboardFieldType.HomeFouls] && map[(int)ScoreboardFieldType.HomeFouls].Value.HasValue) _state.HomeFouls = map[(int)ScoreboardFieldType.HomeFouls].Value!.Value;
+            if (present[(int)ScoreboardFieldType.AwayFouls] && map[(int)ScoreboardFieldType.AwayFouls].Value.HasValue) _state.AwayFouls = map[(int)ScoreboardFieldType.AwayFouls].Value!.Value;
+            if (present[(int)ScoreboardFieldType.Period] && map[(int)ScoreboardFieldType.Period].Value.HasValue) _state.Period = map[(int)ScoreboardFieldType.Period].Value!.Value;
             _hasInitialScoreLock = true;
         }
         else
@@ -1144,25 +1144,25 @@ public sealed class HybridClockAndSanityEngine
 
         // Period values 0–9 are debounced with no step check. Readings outside that range are
         // ignored.
-        if (present[9] && map[9].Value is >= 0 and <= 9)
-            _state.Period = FilterSimpleDebounce(ScoreboardFieldType.Period, _state.Period, map[9].Value!.Value, confirm, nowSec);
+        if (present[(int)ScoreboardFieldType.Period] && map[(int)ScoreboardFieldType.Period].Value is >= 0 and <= 9)
+            _state.Period = FilterSimpleDebounce(ScoreboardFieldType.Period, _state.Period, map[(int)ScoreboardFieldType.Period].Value!.Value, confirm, nowSec);
 
-        if (present[10] && map[10].Value.HasValue)
-            _state.HomeTimeouts = FilterSimpleDebounce(ScoreboardFieldType.HomeTimeouts, _state.HomeTimeouts, map[10].Value!.Value, confirm, nowSec);
+        if (present[(int)ScoreboardFieldType.HomeTimeouts] && map[(int)ScoreboardFieldType.HomeTimeouts].Value.HasValue)
+            _state.HomeTimeouts = FilterSimpleDebounce(ScoreboardFieldType.HomeTimeouts, _state.HomeTimeouts, map[(int)ScoreboardFieldType.HomeTimeouts].Value!.Value, confirm, nowSec);
 
-        if (present[11] && map[11].Value.HasValue)
-            _state.AwayTimeouts = FilterSimpleDebounce(ScoreboardFieldType.AwayTimeouts, _state.AwayTimeouts, map[11].Value!.Value, confirm, nowSec);
+        if (present[(int)ScoreboardFieldType.AwayTimeouts] && map[(int)ScoreboardFieldType.AwayTimeouts].Value.HasValue)
+            _state.AwayTimeouts = FilterSimpleDebounce(ScoreboardFieldType.AwayTimeouts, _state.AwayTimeouts, map[(int)ScoreboardFieldType.AwayTimeouts].Value!.Value, confirm, nowSec);
 
         // Bonus flags are debounced as 1/0 over two fixed frames. Any confirmed value other than 1
         // reads as false.
-        bool hasHomeBonus = present[12] && map[12].Value.HasValue;
-        bool hasAwayBonus = present[13] && map[13].Value.HasValue;
+        bool hasHomeBonus = present[(int)ScoreboardFieldType.HomeBonus] && map[(int)ScoreboardFieldType.HomeBonus].Value.HasValue;
+        bool hasAwayBonus = present[(int)ScoreboardFieldType.AwayBonus] && map[(int)ScoreboardFieldType.AwayBonus].Value.HasValue;
         bool homeBonus = hasHomeBonus
-            && FilterSimpleDebounce(ScoreboardFieldType.HomeBonus, _state.HomeBonus ? 1 : 0, map[12].Value!.Value, 2, nowSec) == 1;
+            && FilterSimpleDebounce(ScoreboardFieldType.HomeBonus, _state.HomeBonus ? 1 : 0, map[(int)ScoreboardFieldType.HomeBonus].Value!.Value, 2, nowSec) == 1;
         bool awayBonus = hasAwayBonus
-            && FilterSimpleDebounce(ScoreboardFieldType.AwayBonus, _state.AwayBonus ? 1 : 0, map[13].Value!.Value, 2, nowSec) == 1;
-        bool hasHomeFouls = present[7];
-        bool hasAwayFouls = present[8];
+            && FilterSimpleDebounce(ScoreboardFieldType.AwayBonus, _state.AwayBonus ? 1 : 0, map[(int)ScoreboardFieldType.AwayBonus].Value!.Value, 2, nowSec) == 1;
+        bool hasHomeFouls = present[(int)ScoreboardFieldType.HomeFouls];
+        bool hasAwayFouls = present[(int)ScoreboardFieldType.AwayFouls];
 
         // A bonus reading takes precedence. Without one, the flag is derived from the team fouls
         // reaching BonusTeamFoulsThreshold, if that option is on and the foul slot is present.
@@ -1178,13 +1178,13 @@ public sealed class HybridClockAndSanityEngine
 
         // Exactly one lit side sets the possession direction. Neither side lit, with both slots
         // present, sets None. Both sides lit, or a missing slot, keeps the previous direction.
-        bool homePossession = present[14] && map[14].Value == 1;
-        bool awayPossession = present[15] && map[15].Value == 1;
+        bool homePossession = present[(int)ScoreboardFieldType.PossessionHomeArrow] && map[(int)ScoreboardFieldType.PossessionHomeArrow].Value == 1;
+        bool awayPossession = present[(int)ScoreboardFieldType.PossessionAwayArrow] && map[(int)ScoreboardFieldType.PossessionAwayArrow].Value == 1;
         if (homePossession && !awayPossession)
             _state.Possession = PossessionDirection.Home;
         else if (awayPossession && !homePossession)
             _state.Possession = PossessionDirection.Away;
-        else if (!homePossession && !awayPossession && present[14] && present[15])
+        else if (!homePossession && !awayPossession && present[(int)ScoreboardFieldType.PossessionHomeArrow] && present[(int)ScoreboardFieldType.PossessionAwayArrow])
             _state.Possession = PossessionDirection.None;
     }
 
@@ -1282,7 +1282,7 @@ public sealed class HybridClockAndSanityEngine
             _state.CustomValueKinds[key] = r.CustomKind;
 
             string candidate;
-            int competesFrames;
+            int requiredFrames;
             switch (r.CustomKind)
             {
                 // Timers are formatted as SS.D when flagged sub-minute (seconds 7 with tenths 3
@@ -1297,17 +1297,17 @@ public sealed class HybridClockAndSanityEngine
                         candidate = string.Empty;
                     else
                         continue;
-                    competesFrames = 2;
+                    requiredFrames = 2;
                     break;
                 case CustomParameterKind.Indicator:
                     // A missing value counts as 0, and only exactly 1 gives "1".
                     candidate = (r.Value ?? 0) == 1 ? "1" : "0";
-                    competesFrames = 2;
+                    requiredFrames = 2;
                     break;
                 case CustomParameterKind.DotCounter:
                     // A missing dot count is stored as "0" rather than skipped.
                     candidate = (r.Value ?? 0).ToString();
-                    competesFrames = confirm;
+                    requiredFrames = confirm;
                     break;
                 default:
                     // Other kinds store the number as text, with an empty string for blank. A
@@ -1318,7 +1318,7 @@ public sealed class HybridClockAndSanityEngine
                         candidate = r.Value.Value.ToString();
                     else
                         continue;
-                    competesFrames = confirm;
+                    requiredFrames = confirm;
                     break;
             }
 
@@ -1347,7 +1347,7 @@ public sealed class HybridClockAndSanityEngine
                 cc = (candidate, cc.frames + 1);
             }
 
-            if (cc.frames >= competesFrames)
+            if (cc.frames >= requiredFrames)
             {
                 _state.CustomValues[key] = candidate;
                 _customCandidates.Remove(key);
