@@ -113,13 +113,13 @@ public sealed class PerspectiveWarper
                         // Each 4-byte UYVY group U,Y0,V,Y1 covers an even/odd pixel pair: sx 7
                         // gives xPair 6, group offset 12, and Y from byte 15.
                         int xPair = sx & ~1;
-                        long yBase = (long)xPair * 2;
+                        long groupOff = (long)xPair * 2;
                         byte* row = basePtr + sy * absStride;
                         // Chroma is centred on 128 and luma offset by 16 before conversion, as
                         // YuvToBgraFast expects.
-                        int u = row[yBase + 0] - 128;
-                        int y = (sx & 1) == 0 ? row[yBase + 1] - 16 : row[yBase + 3] - 16;
-                        int v = row[yBase + 2] - 128;
+                        int u = row[groupOff + 0] - 128;
+                        int y = (sx & 1) == 0 ? row[groupOff + 1] - 16 : row[groupOff + 3] - 16;
+                        int v = row[groupOff + 2] - 128;
                         outBuf[i] = YuvToBgraFast(y, u, v);
                     }
                     break;
@@ -302,8 +302,8 @@ public sealed class PerspectiveWarper
                 // Integer floor mapping keeps sy below srcH because dy stays below dstH: with srcH
                 // 1080 and dstH 270, dy 269 gives 1076.
                 int sy = dy * srcH / dstH;
-                int signedY = bottomUp ? (srcH - 1 - sy) : sy;
-                byte* rowPtr = basePtr + signedY * absStride;
+                int srcRow = bottomUp ? (srcH - 1 - sy) : sy;
+                byte* rowPtr = basePtr + srcRow * absStride;
                 int dstRow = dy * dstW;
                 switch (src.PixelFormat)
                 {
@@ -420,9 +420,9 @@ public sealed class PerspectiveWarper
                 }
                 // The unsigned comparison rejects negative values and values beyond the last
                 // column or row in one test.
-                bool inUnitSquare = (uint)sx <= (uint)maxX && (uint)sy <= (uint)maxY; // covers negative too
+                bool inFrame = (uint)sx <= (uint)maxX && (uint)sy <= (uint)maxY; // covers negative too
                 // For example, sx 100 and sy 50 pack to 0x00320064.
-                _coordLut[dy * dstW + dx] = inUnitSquare ? ((sy << 16) | (sx & 0xFFFF)) : -1;
+                _coordLut[dy * dstW + dx] = inFrame ? ((sy << 16) | (sx & 0xFFFF)) : -1;
             }
         }
     }

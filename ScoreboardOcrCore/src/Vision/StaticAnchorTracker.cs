@@ -393,7 +393,7 @@ public sealed class StaticAnchorTracker
 
     private bool SearchLocalPatchFine(
         in RawVideoFrame rawFrame, byte[] tpl, int tw, int th,
-        double centerRefX, double centerRefY, double refW, double refH,
+        double expectedRefX, double expectedRefY, double refW, double refH,
         int padFinePx,
         out double foundNormX, out double foundNormY, out float bestCorr)
     {
@@ -401,8 +401,8 @@ public sealed class StaticAnchorTracker
         // coordinates; the window is the template grown by padFinePx template pixels on each side
         // and sampled at template scale. On failure the outputs keep the expected position and a
         // correlation of -1.
-        foundNormX = centerRefX;
-        foundNormY = centerRefY;
+        foundNormX = expectedRefX;
+        foundNormY = expectedRefY;
         bestCorr = -1f;
 
         var sx = refW / tw; // tamaño normalizado de un píxel de plantilla
@@ -417,8 +417,8 @@ public sealed class StaticAnchorTracker
             _localPatchBuf = new byte[patchW * patchH];
 
         // Parche de búsqueda en coordenadas normalizadas del frame
-        var startRefX = centerRefX - padFinePx * sx;
-        var startRefY = centerRefY - padFinePx * sy;
+        var startRefX = expectedRefX - padFinePx * sx;
+        var startRefY = expectedRefY - padFinePx * sy;
         var patchRefW = patchW * sx;
         var patchRefH = patchH * sy;
 
