@@ -59,7 +59,7 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
     /// Baseline for change detection, read and replaced only in EnqueueIfNeeded, so it tracks what
     /// was queued rather than what the worker finished sending.
     /// </summary>
-    private ScoreboardState? _lastSentState;
+    private ScoreboardState? _lastQueuedState;
     /// <summary>
     /// Volatile because the worker writes these while the HTTP feed task and the preview getters
     /// read them from other threads; the initial empty element lets the feed answer with XML before
@@ -110,7 +110,7 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
 
         // forceSend skips the comparison; otherwise HasDataChanged decides against the last queued
         // snapshot, using the same tenths display flags the payloads use.
-        bool changed = forceSend || current.HasDataChanged(_lastSentState, timingCfg.ShowClockTenthsUnderOneMinute, timingCfg.ShowShotClockTenthsUnderFiveSeconds);
+        bool changed = forceSend || current.HasDataChanged(_lastQueuedState, timingCfg.ShowClockTenthsUnderOneMinute, timingCfg.ShowShotClockTenthsUnderFiveSeconds);
         // A HeartbeatIntervalMs of 0 or less turns heartbeats off. Example: with 1000, an
         // unchanged state is queued again once 1000 ms have passed since the last enqueue.
         bool heartbeatDue = outCfg.HeartbeatIntervalMs > 0 && _heartbeatWatch.ElapsedMilliseconds >= outCfg.HeartbeatIntervalMs;
@@ -123,7 +123,7 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
         // The Clone() result is both queued and kept as the new baseline, and the watch restarts
         // so the heartbeat counts from this enqueue.
         var snapshot = current.Clone();
-        _lastSentState = snapshot;
+        _lastQueuedState = snapshot;
         _heartbeatWatch.Restart();
 
         // The result is ignored; with DropOldest, TryWrite only fails once Dispose has completed
@@ -301,8 +301,8 @@ public sealed class ScoreboardOutputDispatcher : IDisposable
                 // result is used, or loopback if none is IPv4.
                 if (!IPAddress.TryParse(host, out var ip))
                 {
-                    var hostEntries = Dns.GetHostAddresses(host);
-                    ip = Array.Find(hostEntries, x => x.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;
+                    var hostAddresses = Dns.GetHostAddresses(host);
+                    ip = Array.Find(hostAddresses, x => x.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;
                 }
                 // The port is clamped to 1..65535, so 0 becomes 1 and 70000 becomes 65535. The raw
                 // port is cached so the comparison above matches the config value.

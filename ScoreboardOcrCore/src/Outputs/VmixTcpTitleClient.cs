@@ -141,10 +141,10 @@ public sealed class VmixTcpTitleClient : IDisposable
                 continue;
             }
 
-            var layerSafe = layer.Trim();
+            var trimmedLayer = layer.Trim();
             // The cache is keyed by layer, not by field key, with "T:" marking text state; two
             // fields mapped to the same layer share one entry.
-            var cacheKey = "T:" + layerSafe;
+            var cacheKey = "T:" + trimmedLayer;
             // Diff check, active only with forceAll false and a cache present. Example: home_score
             // cached as "52" and still 52 gives no command; when it becomes 54, one SetText line
             // is written and the cache becomes "54".
@@ -158,7 +158,7 @@ public sealed class VmixTcpTitleClient : IDisposable
             sb.Append("FUNCTION SetText Input=")
                 .Append(input)
                 .Append("&SelectedName=")
-                .Append(EncodeVmixParam(layerSafe))
+                .Append(EncodeVmixParam(trimmedLayer))
                 .Append("&Value=")
                 .Append(EncodeVmixParam(valueStr))
                 .Append("\r\n");
@@ -186,13 +186,13 @@ public sealed class VmixTcpTitleClient : IDisposable
                 continue;
             }
 
-            var layerSafe = layer.Trim();
+            var trimmedLayer = layer.Trim();
             var valueStr = active ? "1" : "0";
             // The prefix records which mode the cached state was sent in. Turning
             // VmixToggleIndicatorVisibility on changes the key from "T:HomeBonus.Text" to
             // "V:HomeBonus.Text", finds nothing cached, and so resends the indicator in the new
             // mode.
-            var cacheKey = (cfg.VmixToggleIndicatorVisibility ? "V:" : "T:") + layerSafe;
+            var cacheKey = (cfg.VmixToggleIndicatorVisibility ? "V:" : "T:") + trimmedLayer;
             if (!forceAll && previousValues is not null
                 && previousValues.TryGetValue(cacheKey, out var prev)
                 && prev == valueStr)
@@ -205,7 +205,7 @@ public sealed class VmixTcpTitleClient : IDisposable
             {
                 // A layer name ending in ".Source", in any case, gets the image visibility
                 // functions; any other name gets the text ones.
-                var isImageLayer = layerSafe.EndsWith(".Source", StringComparison.OrdinalIgnoreCase);
+                var isImageLayer = trimmedLayer.EndsWith(".Source", StringComparison.OrdinalIgnoreCase);
                 var fn = isImageLayer
                     ? (active ? "SetImageVisibleOn" : "SetImageVisibleOff")
                     : (active ? "SetTextVisibleOn" : "SetTextVisibleOff");
@@ -214,7 +214,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                     .Append(" Input=")
                     .Append(input)
                     .Append("&SelectedName=")
-                    .Append(EncodeVmixParam(layerSafe))
+                    .Append(EncodeVmixParam(trimmedLayer))
                     .Append("\r\n");
             }
             else
@@ -224,7 +224,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                 sb.Append("FUNCTION SetText Input=")
                     .Append(input)
                     .Append("&SelectedName=")
-                    .Append(EncodeVmixParam(layerSafe))
+                    .Append(EncodeVmixParam(trimmedLayer))
                     .Append("&Value=")
                     .Append(EncodeVmixParam(active ? label : string.Empty))
                     .Append("\r\n");
@@ -252,7 +252,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                 continue;
             }
 
-            var layerSafe = layer.Trim();
+            var trimmedLayer = layer.Trim();
             // A key missing from CustomValueKinds yields default(CustomParameterKind).
             s.CustomValueKinds.TryGetValue(custom.Key, out var kind);
             var isIndicator = kind == CustomParameterKind.Indicator;
@@ -265,7 +265,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                 // the layer.
                 var active = custom.Value == "1";
                 var valueStr = active ? "1" : "0";
-                var cacheKey = "V:" + layerSafe;
+                var cacheKey = "V:" + trimmedLayer;
                 if (!forceAll && previousValues is not null
                     && previousValues.TryGetValue(cacheKey, out var prev)
                     && prev == valueStr)
@@ -273,7 +273,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                     continue;
                 }
 
-                var isImageLayer = layerSafe.EndsWith(".Source", StringComparison.OrdinalIgnoreCase);
+                var isImageLayer = trimmedLayer.EndsWith(".Source", StringComparison.OrdinalIgnoreCase);
                 var fn = isImageLayer
                     ? (active ? "SetImageVisibleOn" : "SetImageVisibleOff")
                     : (active ? "SetTextVisibleOn" : "SetTextVisibleOff");
@@ -282,7 +282,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                     .Append(" Input=")
                     .Append(input)
                     .Append("&SelectedName=")
-                    .Append(EncodeVmixParam(layerSafe))
+                    .Append(EncodeVmixParam(trimmedLayer))
                     .Append("\r\n");
                 if (previousValues is not null)
                 {
@@ -294,7 +294,7 @@ public sealed class VmixTcpTitleClient : IDisposable
             {
                 // The text path writes the value as given, encoded, and caches it under "T:".
                 var valueStr = custom.Value;
-                var cacheKey = "T:" + layerSafe;
+                var cacheKey = "T:" + trimmedLayer;
                 if (!forceAll && previousValues is not null
                     && previousValues.TryGetValue(cacheKey, out var prev)
                     && prev == valueStr)
@@ -305,7 +305,7 @@ public sealed class VmixTcpTitleClient : IDisposable
                 sb.Append("FUNCTION SetText Input=")
                     .Append(input)
                     .Append("&SelectedName=")
-                    .Append(EncodeVmixParam(layerSafe))
+                    .Append(EncodeVmixParam(trimmedLayer))
                     .Append("&Value=")
                     .Append(EncodeVmixParam(valueStr))
                     .Append("\r\n");
@@ -603,7 +603,7 @@ public sealed class VmixTcpTitleClient : IDisposable
     /// </summary>
     private string DrainResponsesNonBlocking()
     {
-        var sbResp = string.Empty;
+        var responseText = string.Empty;
         try
         {
             // Reads only while the stream reports data already waiting, so the drain never waits
@@ -613,14 +613,14 @@ public sealed class VmixTcpTitleClient : IDisposable
                 var n = _stream.Read(_drainBuf, 0, _drainBuf.Length);
                 // A zero-byte read means the peer closed the connection, so the loop stops.
                 if (n <= 0) break;
-                sbResp += Encoding.UTF8.GetString(_drainBuf, 0, n);
+                responseText += Encoding.UTF8.GetString(_drainBuf, 0, n);
             }
         }
         catch
         {
             // Drenar es best-effort; las excepciones se ignoran.
         }
-        return sbResp;
+        return responseText;
     }
 
     public void Disconnect(string reason = "Desconectado")
