@@ -509,7 +509,7 @@ public partial class MainWindow : Window
             // backend status is added in parentheses when present.
             if (names.Count == 0)
             {
-                var empty = kind switch
+                var noSourcesMessage = kind switch
                 {
                     VideoSourceKind.BlackmagicDeckLink => AppLocalizer.T(
                         "No se detectaron tarjetas Blackmagic de captura activas.",
@@ -521,7 +521,7 @@ public partial class MainWindow : Window
                         "No se encontraron fuentes NDI activas en la red (comprueba red/firewall o NDI Test Patterns).",
                         "No active NDI sources found on LAN (check network/firewall).")
                 };
-                TxtStatusMsg.Text = empty + (string.IsNullOrEmpty(status) ? "" : " (" + status + ")");
+                TxtStatusMsg.Text = noSourcesMessage + (string.IsNullOrEmpty(status) ? "" : " (" + status + ")");
                 BtnStartStop.Content = AppLocalizer.T("Iniciar", "Start");
                 return;
             }

@@ -47,11 +47,11 @@ namespace ScoreboardOcr.App
             if (shotResets.Count > 0) timing.AllowedShotClockResets = shotResets;
             List<int> periodResets = ParseIntList(TxtPeriodResets.Text);
             if (periodResets.Count > 0) timing.AllowedPeriodMinutesResets = periodResets;
-            if (int.TryParse(TxtConfirmFrames.Text, out int checkFrames))
+            if (int.TryParse(TxtConfirmFrames.Text, out int confirmFrames))
             {
                 // One confirm-frame count drives both reset and score/foul confirmation, clamped
                 // to 2..30; for example, 1 becomes 2 and 50 becomes 30.
-                timing.ResetConfirmFrames = Math.Clamp(checkFrames, 2, 30);
+                timing.ResetConfirmFrames = Math.Clamp(confirmFrames, 2, 30);
                 timing.ScoreAndFoulConfirmFrames = timing.ResetConfirmFrames;
             }
             if (int.TryParse(TxtRefereeHoldMs.Text, out int holdMs))
