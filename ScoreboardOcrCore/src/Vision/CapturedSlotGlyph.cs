@@ -16,7 +16,7 @@ namespace ScoreboardOcr.Core.Vision
         /// <summary>
         /// Both arrays start empty rather than null when they are not set at creation.
         /// </summary>
-        public byte[] Mask16x24 { get; init; } = System.Array.Empty<byte>();
-        public float[] Features16x24 { get; init; } = System.Array.Empty<float>();
+        public byte[] Mask16x24 { get; init; } = Array.Empty<byte>();
+        public float[] Features16x24 { get; init; } = Array.Empty<float>();
     }
 }

@@ -260,36 +260,36 @@ public sealed partial class DualScoreboardOcrEngine
                 // The addition is done before the shift, so si = (srcRow + x) × 4, the byte offset
                 // of the pixel's blue channel.
                 int si = srcRow + x << 2;
-                int bb = rectifiedBgra[si] & 0xFF, ggp = rectifiedBgra[si + 1] & 0xFF, rrr = rectifiedBgra[si + 2] & 0xFF;
+                int b = rectifiedBgra[si], g = rectifiedBgra[si + 1], r = rectifiedBgra[si + 2];
                 // A lit indicator on the Auto channel uses the brightest of R, G and B, so a lamp
                 // of any colour reads bright. Every other case goes through ExtractChannel.
-                byte g = (roi.Mode == OcrRecognitionMode.IndicatorLit && roi.Channel == ColorChannelFilter.Auto)
-                    ? (byte)Math.Max(rrr, Math.Max(ggp, bb))
-                    : ExtractChannel(rrr, ggp, bb, roi.Channel);
+                byte grayValue = (roi.Mode == OcrRecognitionMode.IndicatorLit && roi.Channel == ColorChannelFilter.Auto)
+                    ? (byte)Math.Max(r, Math.Max(g, b))
+                    : ExtractChannel(r, g, b, roi.Channel);
 
                 int dIdx = dstRow + x;
-                gray[dIdx] = g;
+                gray[dIdx] = grayValue;
                 if (!firstFrame)
                 {
-                    totalDiff += Math.Abs(g - prevGray[dIdx]);
+                    totalDiff += Math.Abs(grayValue - prevGray[dIdx]);
                 }
 
-                prevGray[dIdx] = g;
+                prevGray[dIdx] = grayValue;
 
-                if (g < minGray)
+                if (grayValue < minGray)
                 {
-                    minGray = g;
+                    minGray = grayValue;
                 }
-                if (g > maxGray)
+                if (grayValue > maxGray)
                 {
-                    maxGray = g;
+                    maxGray = grayValue;
                 }
             }
         }
 
         // Mean absolute change per pixel, scaled to 0..1. Example: 100 pixels that each changed by
         // 51 give 5100 / 25500 = 0.2.
-        float temporalDifference = area > 0 ? totalDiff / (float)(area * 255.0f) : 0.0f;
+        float temporalDifference = area > 0 ? totalDiff / (area * 255.0f) : 0.0f;
 
         // 3) Umbral global (minGray + 0.48*spread).
         int spread = maxGray - minGray;
@@ -311,12 +311,12 @@ public sealed partial class DualScoreboardOcrEngine
             // Rows above the vertical centre sample further left for a positive slant and rows
             // below sample further right, clamped to the region. Example: rh 20 and slant 0.2 give
             // shift 2 at y = 0, so mask x reads gray x − 2.
-            float shiftC = needsSlant ? (centerR - y) * roi.ItalicSlant : 0.0f;
+            float shift = needsSlant ? (centerR - y) * roi.ItalicSlant : 0.0f;
             int rOfs = y * rw;
 
             for (int x = 0; x < rw; x++)
             {
-                int srcX = needsSlant ? Math.Clamp((int)Math.Round(x - shiftC), 0, rw - 1) : x;
+                int srcX = needsSlant ? Math.Clamp((int)Math.Round(x - shift), 0, rw - 1) : x;
                 // Below a spread of 42 the mask stays empty whatever the threshold, so
                 // low-contrast regions never produce false digits.
                 mask[rOfs + x] = (gray[rOfs + srcX] >= threshold && spread >= 42) ? (byte)1 : (byte)0;
@@ -412,7 +412,7 @@ public sealed partial class DualScoreboardOcrEngine
         }
 
         // 9) Clasificación individual por dígito.
-        int compositeSum = 0;
+        int compositeValue = 0;
         int validClassifiedCount = 0;
         float sumClassConfidence = 0f;
 
@@ -448,8 +448,7 @@ public sealed partial class DualScoreboardOcrEngine
                 // Auto-aprendizaje de muestras nuevas (solo con imagen estable)
                 if (AutoLearningModeEnabled && profile is not null && temporalDifference < 0.08f)
                 {
-                    bool added = TryRegisterNovelGlyph(profile, capturedGlyph);
-                    if (added)
+                    if (TryRegisterNovelGlyph(profile, capturedGlyph))
                     {
                         newGlyphsAutoAdded = true;
                     }
@@ -460,7 +459,7 @@ public sealed partial class DualScoreboardOcrEngine
             // skipped rather than holding a place, so 1, error, 3 gives 13.
             if (!isErr && classified >= 0)
             {
-                compositeSum = (compositeSum * 10) + classified;
+                compositeValue = (compositeValue * 10) + classified;
                 validClassifiedCount++;
                 sumClassConfidence += similarity;
             }
@@ -474,7 +473,7 @@ public sealed partial class DualScoreboardOcrEngine
         // Confidence is the mean similarity of the accepted digits only. DetectedDigitCount reports how
         // many were accepted.
         float meanConf = sumClassConfidence / validClassifiedCount;
-        return new RawFieldReading(roi.Field, compositeSum, meanConf, temporalDifference,
+        return new RawFieldReading(roi.Field, compositeValue, meanConf, temporalDifference,
             IsBlank: false, DetectedDigitCount: validClassifiedCount, LitPixels: 0, Contrast: 0);
     }
 
@@ -572,8 +571,8 @@ public sealed partial class DualScoreboardOcrEngine
         int lastCandidateIndex = Math.Min(count - 2, 1);
         int first = Math.Max(0, count - 3);
         int unifiedSep = -1;
-        bool sPointS = false;          // separador '.' (solo píxeles en la mitad inferior)
-        bool hasCSep = false;          // separador ':' (píxeles alineados arriba y abajo)
+        bool sepIsPoint = false;       // separador '.' (solo píxeles en la mitad inferior)
+        bool sepIsColon = false;       // separador ':' (píxeles alineados arriba y abajo)
         int unifiedSepScore = -1;
         int fallbackSep = first;
         int fallbackScore = int.MinValue;
@@ -609,49 +608,49 @@ public sealed partial class DualScoreboardOcrEngine
             // inspected in the gap: an upper one from 8% to 48% of that extent and a lower one
             // from 52% to 8% past the bottom.
             int spanH = Math.Max(10, valleyY1 - valleyY0 + 1);
-            int dotY0 = Math.Clamp(valleyY0 + (int)(spanH * 0.08f), 0, h - 1);
-            int dotY1 = Math.Clamp(valleyY0 + (int)(spanH * 0.48f), 0, h - 1);
-            int colonY0 = Math.Clamp(valleyY0 + (int)(spanH * 0.52f), 0, h - 1);
-            int colonY1 = Math.Clamp(valleyY1 + (int)(spanH * 0.08f), 0, h - 1);
+            int upperY0 = Math.Clamp(valleyY0 + (int)(spanH * 0.08f), 0, h - 1);
+            int upperY1 = Math.Clamp(valleyY0 + (int)(spanH * 0.48f), 0, h - 1);
+            int lowerY0 = Math.Clamp(valleyY0 + (int)(spanH * 0.52f), 0, h - 1);
+            int lowerY1 = Math.Clamp(valleyY1 + (int)(spanH * 0.08f), 0, h - 1);
 
-            int dotCount = 0, colonCount = 0;
-            double dotXSum = 0, colonXSum = 0;
+            int upperLit = 0, lowerLit = 0;
+            double upperXSum = 0, lowerXSum = 0;
 
-            for (int y = dotY0; y <= dotY1; y++)
+            for (int y = upperY0; y <= upperY1; y++)
             {
                 int row = y * w;
                 for (int x = valleyStart; x <= valleyEnd; x++)
                 {
                     if (mask[row + x] != 0)
                     {
-                        dotCount++;
-                        dotXSum += x;
+                        upperLit++;
+                        upperXSum += x;
                     }
                 }
             }
 
-            for (int y = colonY0; y <= colonY1; y++)
+            for (int y = lowerY0; y <= lowerY1; y++)
             {
                 int row = y * w;
                 for (int x = valleyStart; x <= valleyEnd; x++)
                 {
                     if (mask[row + x] != 0)
                     {
-                        colonCount++;
-                        colonXSum += x;
+                        lowerLit++;
+                        lowerXSum += x;
                     }
                 }
             }
 
-            double centroidDelta = dotCount > 0 && colonCount > 0
-                ? Math.Abs((dotXSum / dotCount) - (colonXSum / colonCount))
+            double centroidDelta = upperLit > 0 && lowerLit > 0
+                ? Math.Abs((upperXSum / upperLit) - (lowerXSum / lowerLit))
                 : 999;
 
             // ':' needs at least 2 lit pixels in each band, with column centroids no more than 3.5
             // pixels apart. '.' is any gap with 2 or more lit pixels in the lower band that did
             // not qualify as ':'.
-            bool hasColon = dotCount >= 2 && colonCount >= 2 && centroidDelta <= 3.5;
-            bool hasPointSep = !hasColon && colonCount >= 2;
+            bool hasColon = upperLit >= 2 && lowerLit >= 2 && centroidDelta <= 3.5;
+            bool hasPointSep = !hasColon && lowerLit >= 2;
 
             if (!hasColon && !hasPointSep)
             {
@@ -660,13 +659,13 @@ public sealed partial class DualScoreboardOcrEngine
 
             // A colon outranks any point (200 against 100), and lit pixels and a wider gap break
             // ties. Example: a colon with 6 + 6 pixels and gap 5 scores 222.
-            int score = (hasColon ? 200 : 100) + dotCount + colonCount + (gap * 2);
+            int score = (hasColon ? 200 : 100) + upperLit + lowerLit + (gap * 2);
             if (score > unifiedSepScore)
             {
                 unifiedSepScore = score;
                 unifiedSep = sep;
-                hasCSep = hasColon;
-                sPointS = hasPointSep;
+                sepIsColon = hasColon;
+                sepIsPoint = hasPointSep;
             }
         }
 
@@ -677,20 +676,19 @@ public sealed partial class DualScoreboardOcrEngine
             unifiedSep = fallbackSep;
         }
 
-        int ticPos = unifiedSep;
-        int ticLitInFirst = 0;
+        int leftValue = 0;
         // Left and right digits are joined into integers. Example: split after index 1 of 1,2,3,4
         // gives 12 and 34.
-        for (int pi = 0; pi <= ticPos; pi++)
+        for (int pi = 0; pi <= unifiedSep; pi++)
         {
-            ticLitInFirst = (ticLitInFirst * 10) + glyphDigits[pi];
+            leftValue = (leftValue * 10) + glyphDigits[pi];
         }
 
-        int ticLitInSecond = 0;
-        int ticSecondCount = count - 1 - ticPos;
-        for (int pi = ticPos + 1; pi < count; pi++)
+        int rightValue = 0;
+        int rightDigitCount = count - 1 - unifiedSep;
+        for (int pi = unifiedSep + 1; pi < count; pi++)
         {
-            ticLitInSecond = (ticLitInSecond * 10) + glyphDigits[pi];
+            rightValue = (rightValue * 10) + glyphDigits[pi];
         }
 
         bool isSeconds, hasPoint;
@@ -703,46 +701,46 @@ public sealed partial class DualScoreboardOcrEngine
         // 24.5). Then a colon with two right digits, left ≤ 20 and right ≤ 59 means MM:SS. Then a
         // '.' means SS.D or SS.CC. Then an out-of-range value decides. Otherwise the reading is
         // MM:SS.
-        if (ticSecondCount == 1 && ticLitInFirst <= 59)
+        if (rightDigitCount == 1 && leftValue <= 59)
         {
-            isSeconds = true; hasPoint = true; mm = 0; ssOrWhole = ticLitInFirst;
-            deciDigit = Math.Clamp(ticLitInSecond, 0, 9);
-            layoutNote = sPointS ? "SS.D por '.'" : "SS.D (1 díg der.)";
+            isSeconds = true; hasPoint = true; mm = 0; ssOrWhole = leftValue;
+            deciDigit = Math.Clamp(rightValue, 0, 9);
+            layoutNote = sepIsPoint ? "SS.D por '.'" : "SS.D (1 díg der.)";
         }
-        else if (hasCSep && ticSecondCount == 2 && ticLitInFirst <= 20 && ticLitInSecond <= 59)
+        else if (sepIsColon && rightDigitCount == 2 && leftValue <= 20 && rightValue <= 59)
         {
-            isSeconds = false; hasPoint = false; mm = ticLitInFirst; ssOrWhole = ticLitInSecond;
+            isSeconds = false; hasPoint = false; mm = leftValue; ssOrWhole = rightValue;
             deciDigit = null;
             layoutNote = "MM:SS por ':'";
         }
-        else if (sPointS && ticLitInFirst <= 59)
+        else if (sepIsPoint && leftValue <= 59)
         {
-            isSeconds = true; hasPoint = true; mm = 0; ssOrWhole = ticLitInFirst;
+            isSeconds = true; hasPoint = true; mm = 0; ssOrWhole = leftValue;
             // Two or more right digits are read as hundredths, and only their tens digit is kept.
             // Example: 45 | 67 gives 45 with decimal 6.
-            deciDigit = ticSecondCount >= 2
-                ? Math.Clamp(ticLitInSecond / 10, 0, 9)
-                : Math.Clamp(ticLitInSecond, 0, 9);
-            layoutNote = ticSecondCount >= 2 ? "SS.CC por '.'" : "SS.D por '.'";
+            deciDigit = rightDigitCount >= 2
+                ? Math.Clamp(rightValue / 10, 0, 9)
+                : Math.Clamp(rightValue, 0, 9);
+            layoutNote = rightDigitCount >= 2 ? "SS.CC por '.'" : "SS.D por '.'";
         }
-        else if (ticLitInFirst > 20 || ticLitInSecond > 59)
+        else if (leftValue > 20 || rightValue > 59)
         {
-            if (ticLitInFirst <= 59)
+            if (leftValue <= 59)
             {
-                isSeconds = true; hasPoint = true; mm = 0; ssOrWhole = ticLitInFirst;
-                deciDigit = Math.Clamp(ticLitInSecond / 10, 0, 9);
+                isSeconds = true; hasPoint = true; mm = 0; ssOrWhole = leftValue;
+                deciDigit = Math.Clamp(rightValue / 10, 0, 9);
                 layoutNote = "SS.CC (rango >20/>59)";
             }
             else
             {
-                isSeconds = false; hasPoint = false; mm = ticLitInFirst; ssOrWhole = Math.Clamp(ticLitInSecond, 0, 59);
+                isSeconds = false; hasPoint = false; mm = leftValue; ssOrWhole = Math.Clamp(rightValue, 0, 59);
                 deciDigit = null;
                 layoutNote = "MM:SS (2 díg der.)";
             }
         }
         else
         {
-            isSeconds = false; hasPoint = false; mm = ticLitInFirst; ssOrWhole = Math.Clamp(ticLitInSecond, 0, 59);
+            isSeconds = false; hasPoint = false; mm = leftValue; ssOrWhole = Math.Clamp(rightValue, 0, 59);
             deciDigit = null;
             layoutNote = "MM:SS (2 díg der.)";
         }
@@ -750,7 +748,7 @@ public sealed partial class DualScoreboardOcrEngine
         // Motion is summed from the first glyph right of the separator to the region's right edge.
         // These columns change most as the clock runs, and the result becomes the reading's
         // temporal value.
-        int lastX = Math.Clamp(glyphs[ticPos + 1].MinX, 0, w - 1);
+        int motionStartX = Math.Clamp(glyphs[unifiedSep + 1].MinX, 0, w - 1);
         long unifiedDiff = 0;
         int unifiedCount = 0;
         if (!isFirstFrame)
@@ -758,7 +756,7 @@ public sealed partial class DualScoreboardOcrEngine
             for (int y = 0; y < h; y++)
             {
                 int row = y * w;
-                for (int x = lastX; x < w; x++)
+                for (int x = motionStartX; x < w; x++)
                 {
                     unifiedDiff += Math.Abs(gray[row + x] - prevGray[row + x]);
                     unifiedCount++;
@@ -772,8 +770,8 @@ public sealed partial class DualScoreboardOcrEngine
         {
             // The preview draws a marker column midway between the glyphs on either side of the
             // chosen separator.
-            int lastGapCenterX = (glyphs[ticPos].MaxX + glyphs[ticPos + 1].MinX) / 2;
-            ExportInspectionPreview(mask, w, h, glyphs, lastGapCenterX);
+            int separatorX = (glyphs[unifiedSep].MaxX + glyphs[unifiedSep + 1].MinX) / 2;
+            ExportInspectionPreview(mask, w, h, glyphs, separatorX);
         }
 
         int compositeValue = isSeconds ? ssOrWhole : (mm * 100) + ssOrWhole;
@@ -838,7 +836,7 @@ public sealed partial class DualScoreboardOcrEngine
         int filledRows = 0;
         int maxFilledRun = 0;
         int currentFilledRun = 0;
-        int currentInternalGap2 = 0;
+        int currentInternalGap = 0;
         bool inSegment = false;
 
         for (int y = b.MinY; y <= b.MaxY; y++)
@@ -861,22 +859,22 @@ public sealed partial class DualScoreboardOcrEngine
                 {
                     // A gap is recorded as internal only when a later lit row starts a new
                     // segment, so blank rows after the last segment never count.
-                    if (segmentCount > 0 && currentInternalGap2 > longestInternalGap)
+                    if (segmentCount > 0 && currentInternalGap > longestInternalGap)
                     {
-                        longestInternalGap = currentInternalGap2;
+                        longestInternalGap = currentInternalGap;
                     }
 
                     inSegment = true;
                     segmentCount++;
                     currentFilledRun = 1;
-                    currentInternalGap2 = 0;
+                    currentInternalGap = 0;
                 }
                 else
                 {
-                    if (currentInternalGap2 > 0)
+                    if (currentInternalGap > 0)
                     {
-                        currentFilledRun += currentInternalGap2;
-                        currentInternalGap2 = 0;
+                        currentFilledRun += currentInternalGap;
+                        currentInternalGap = 0;
                     }
 
                     currentFilledRun++;
@@ -891,8 +889,8 @@ public sealed partial class DualScoreboardOcrEngine
             {
                 if (segmentCount > 0)
                 {
-                    currentInternalGap2++;
-                    if (inSegment && currentInternalGap2 > maxGap)
+                    currentInternalGap++;
+                    if (inSegment && currentInternalGap > maxGap)
                     {
                         inSegment = false;
                     }
@@ -930,7 +928,7 @@ public sealed partial class DualScoreboardOcrEngine
         int maxX = x0 - 1;
         int minY = y1;
         int maxY = y0 - 1;
-        int litPixies = 0;
+        int litPixels = 0;
 
         for (int y = y0; y <= y1; y++)
         {
@@ -939,7 +937,7 @@ public sealed partial class DualScoreboardOcrEngine
             {
                 if (mask[row + x] != 0)
                 {
-                    litPixies++;
+                    litPixels++;
                     if (x < minX)
                     {
                         minX = x;
@@ -969,7 +967,7 @@ public sealed partial class DualScoreboardOcrEngine
             MaxX = maxX,
             MinY = minY,
             MaxY = maxY,
-            LitPixels = litPixies
+            LitPixels = litPixels
         };
     }
 
@@ -1215,9 +1213,9 @@ public sealed partial class DualScoreboardOcrEngine
     private static float[] NormalizeL2(float[] src)
     {
         double sumSq = 0;
-        foreach (var val in src)
+        foreach (var value in src)
         {
-            sumSq += val * val;
+            sumSq += value * value;
         }
 
         float[] normalized = new float[src.Length];
