@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     /// The profile's VmixTitleMap wins over vmixDef; a null map skips straight to vmixDef, and a
     /// key missing from both yields an empty string.
     /// </summary>
-    private static string ResolveVmixTitleField(string key, ref MainWindow.ProfileScope scope)
+    private static string ResolveVmixTitleField(string key, ref ProfileScope scope)
     {
         string value;
         if ((scope.profile.Output.VmixTitleMap?.TryGetValue(key, out value) ?? false) || scope.vmixDef.TryGetValue(key, out value))
@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Unmapped keys pass through unchanged, so an empty KeyMap is an identity mapping.
     /// </summary>
-    private static string ResolveOutputKey(string key, ref MainWindow.ProfileScope scope)
+    private static string ResolveOutputKey(string key, ref ProfileScope scope)
     {
         string mappedKey;
         if (!scope.profile.Output.KeyMap.TryGetValue(key, out mappedKey))
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// A missing key yields an empty string rather than failing.
     /// </summary>
-    private static string ResolveAutoValue(string key, ref MainWindow.AutoValueScope scope)
+    private static string ResolveAutoValue(string key, ref AutoValueScope scope)
     {
         string value;
         if (!scope.auto.TryGetValue(key, out value))

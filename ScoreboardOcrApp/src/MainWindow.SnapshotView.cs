@@ -60,14 +60,14 @@ public partial class MainWindow : Window
             if (st.IsClockOccluded)
             {
                 TxtClockRunBadge.Text = AppLocalizer.T(" ● OCLUSIÓN (INT)", " ● OCCLUDED (INT)");
-                TxtClockRunBadge.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 184, 0));
+                TxtClockRunBadge.Foreground = new SolidColorBrush(Color.FromRgb(255, 184, 0));
             }
             else
             {
                 TxtClockRunBadge.Text = st.IsClockRunning ? AppLocalizer.T(" ● INTERNO" + subMinSuffix, " ● INTERNAL" + subMinSuffix) : AppLocalizer.T(" ⏸ PARADO" + subMinSuffix, " ⏸ STOPPED" + subMinSuffix);
                 TxtClockRunBadge.Foreground = st.IsClockRunning
-                    ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(63, 185, 80))
-                    : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(139, 148, 158));
+                    ? new SolidColorBrush(Color.FromRgb(63, 185, 80))
+                    : new SolidColorBrush(Color.FromRgb(139, 148, 158));
             }
 
             // A blank shot clock shows "--", and its tenths setting is not used.
@@ -75,14 +75,14 @@ public partial class MainWindow : Window
             if (st.IsShotClockOccluded)
             {
                 TxtShotRunBadge.Text = AppLocalizer.T(" ● OCL", " ● OCC");
-                TxtShotRunBadge.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 184, 0));
+                TxtShotRunBadge.Foreground = new SolidColorBrush(Color.FromRgb(255, 184, 0));
             }
             else
             {
                 TxtShotRunBadge.Text = st.IsShotClockRunning ? " ● INT" : " ⏸";
                 TxtShotRunBadge.Foreground = st.IsShotClockRunning
-                    ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(63, 185, 80))
-                    : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(139, 148, 158));
+                    ? new SolidColorBrush(Color.FromRgb(63, 185, 80))
+                    : new SolidColorBrush(Color.FromRgb(139, 148, 158));
             }
 
             TxtLiveHomeScore.Text = st.HomeScore.ToString();
@@ -94,20 +94,20 @@ public partial class MainWindow : Window
             // Each team's bonus badge swaps background, border and label colors together. New
             // brushes are created on every frame.
             BadgeHomeBonus.Background = st.HomeBonus
-                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(200, 30, 30))
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(27, 32, 40));
+                ? new SolidColorBrush(Color.FromRgb(200, 30, 30))
+                : new SolidColorBrush(Color.FromRgb(27, 32, 40));
             BadgeHomeBonus.BorderBrush = st.HomeBonus
-                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 123, 114))
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(48, 54, 61));
-            TxtHomeBonusLabel.Foreground = st.HomeBonus ? System.Windows.Media.Brushes.White : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(72, 79, 88));
+                ? new SolidColorBrush(Color.FromRgb(255, 123, 114))
+                : new SolidColorBrush(Color.FromRgb(48, 54, 61));
+            TxtHomeBonusLabel.Foreground = st.HomeBonus ? Brushes.White : new SolidColorBrush(Color.FromRgb(72, 79, 88));
 
             BadgeAwayBonus.Background = st.AwayBonus
-                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(200, 30, 30))
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(27, 32, 40));
+                ? new SolidColorBrush(Color.FromRgb(200, 30, 30))
+                : new SolidColorBrush(Color.FromRgb(27, 32, 40));
             BadgeAwayBonus.BorderBrush = st.AwayBonus
-                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 123, 114))
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(48, 54, 61));
-            TxtAwayBonusLabel.Foreground = st.AwayBonus ? System.Windows.Media.Brushes.White : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(72, 79, 88));
+                ? new SolidColorBrush(Color.FromRgb(255, 123, 114))
+                : new SolidColorBrush(Color.FromRgb(48, 54, 61));
+            TxtAwayBonusLabel.Foreground = st.AwayBonus ? Brushes.White : new SolidColorBrush(Color.FromRgb(72, 79, 88));
 
             // Posesión
             TxtHomePossArrow.Visibility = st.Possession == ScoreboardOcr.Core.Models.PossessionDirection.Home ? Visibility.Visible : Visibility.Hidden;
@@ -131,8 +131,8 @@ public partial class MainWindow : Window
                 bool isConnected = _coordinator.OutputDispatcher.IsVmixTcpConnected;
                 TxtTelemetryVmix.Text = isConnected ? $"vMix: {_coordinator.OutputDispatcher.TotalVmixCommandsSent}" : AppLocalizer.T("vMix: BUSCANDO", "vMix: CONNECTING");
                 TxtTelemetryVmix.Foreground = isConnected
-                    ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(63, 185, 80))
-                    : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 184, 0));
+                    ? new SolidColorBrush(Color.FromRgb(63, 185, 80))
+                    : new SolidColorBrush(Color.FromRgb(255, 184, 0));
 
                 TxtVmixConnStatus.Text = AppLocalizer.T("Estado vMix TCP: " + _coordinator.OutputDispatcher.VmixTcpStatus, "vMix TCP Status: " + _coordinator.OutputDispatcher.VmixTcpStatus);
                 TxtVmixConnStatus.Foreground = TxtTelemetryVmix.Foreground;
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                 // While the title output is disabled, the detailed status line keeps its last
                 // text; only the telemetry label changes.
                 TxtTelemetryVmix.Text = "vMix: OFF";
-                TxtTelemetryVmix.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(139, 148, 158));
+                TxtTelemetryVmix.Foreground = new SolidColorBrush(Color.FromRgb(139, 148, 158));
             }
 
             // The preview text is refreshed even when the title output is disabled.
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
                 content = string.Join("\r\n", _clockLogLines);
             }
             File.WriteAllText(dlg.FileName, content);
-            TxtStatusMsg.Text = "Log guardado en " + System.IO.Path.GetFileName(dlg.FileName);
+            TxtStatusMsg.Text = "Log guardado en " + Path.GetFileName(dlg.FileName);
         }
     }
 
@@ -388,12 +388,12 @@ public partial class MainWindow : Window
             string localizedName = AppLocalizer.FieldName(f.Field, f.DisplayName);
             // The name is left-aligned in 18 characters and the value right-aligned in 6, so the
             // arrows and values line up across rows.
-            var liStr = $"{localizedName,-18} -> {valueStr,6}{confInfo}";
+            var rowText = $"{localizedName,-18} -> {valueStr,6}{confInfo}";
             // A row is assigned only when its text changed, so unchanged items are not replaced
             // every frame.
-            if (!Equals(LstFields.Items[i], liStr))
+            if (!Equals(LstFields.Items[i], rowText))
             {
-                LstFields.Items[i] = liStr;
+                LstFields.Items[i] = rowText;
             }
         }
         // Restores the stored selection if replacing rows moved it, but only when the stored index
@@ -413,8 +413,8 @@ public partial class MainWindow : Window
         ChkAutoLearnMode.IsChecked = enabled;
         BtnTopLearningToggle.Content = enabled ? AppLocalizer.T("● Aprendizaje: ON", "● Learning: ON") : AppLocalizer.T("Aprendizaje: OFF", "Learning: OFF");
         BtnTopLearningToggle.Background = enabled
-            ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(26, 127, 55)) // Emerald Green
-            : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(38, 44, 54));
+            ? new SolidColorBrush(Color.FromRgb(26, 127, 55)) // Emerald Green
+            : new SolidColorBrush(Color.FromRgb(38, 44, 54));
     }
 
     private void BtnTopLearningToggle_Click(object sender, RoutedEventArgs e)
