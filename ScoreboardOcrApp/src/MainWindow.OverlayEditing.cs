@@ -270,18 +270,18 @@ public partial class MainWindow : Window
         bool enabled = ChkAnchorEnabled.IsChecked == true;
         if (enabled && !_coordinator.AnchorTracker.HasReference(_coordinator.Profile))
         {
-            if (!_coordinator.CaptureAnchorReference(out string prepStatus))
+            if (!_coordinator.CaptureAnchorReference(out string message))
             {
                 // Unticking from code would run this handler again, so the suppress flag is raised
                 // around the change.
                 _suppressUiEvents = true;
                 ChkAnchorEnabled.IsChecked = false;
                 _suppressUiEvents = false;
-                TxtStatusMsg.Text = prepStatus;
+                TxtStatusMsg.Text = message;
                 RedrawRoiOverlays();
                 return;
             }
-            TxtStatusMsg.Text = prepStatus;
+            TxtStatusMsg.Text = message;
         }
         else
         {
@@ -307,13 +307,13 @@ public partial class MainWindow : Window
 
     private void BtnLockAnchor_Click(object sender, RoutedEventArgs e)
     {
-        bool ok = _coordinator.CaptureAnchorReference(out string st);
+        bool ok = _coordinator.CaptureAnchorReference(out string message);
         _suppressUiEvents = true;
         // The checkbox only shows ticked when the capture worked and the profile reports the
         // anchor as enabled.
         ChkAnchorEnabled.IsChecked = ok && _coordinator.Profile.Anchor.Enabled;
         _suppressUiEvents = false;
-        TxtStatusMsg.Text = st;
+        TxtStatusMsg.Text = message;
         RedrawRoiOverlays();
     }
 
@@ -417,16 +417,16 @@ public partial class MainWindow : Window
         if (hitIdx >= 0)
         {
             _movingAllRois = false;
-            var col = fields[hitIdx];
-            _roiMoveOrig.Add((hitIdx, col.X, col.Y));
-            _roiMoveMinDx = -col.X;
+            var field = fields[hitIdx];
+            _roiMoveOrig.Add((hitIdx, field.X, field.Y));
+            _roiMoveMinDx = -field.X;
             // For one box the offset may reach its left or top edge at 0 and its right or bottom
             // edge at 1; Math.Max(0, …) stops a box that already sticks out past the edge from
             // getting a negative upper bound. Example: X = 0.2, Width = 0.3 gives a range of
             // -0.2..0.5.
-            _roiMoveMaxDx = Math.Max(0, 1 - col.Width - col.X);
-            _roiMoveMinDy = -col.Y;
-            _roiMoveMaxDy = Math.Max(0, 1 - col.Height - col.Y);
+            _roiMoveMaxDx = Math.Max(0, 1 - field.Width - field.X);
+            _roiMoveMinDy = -field.Y;
+            _roiMoveMaxDy = Math.Max(0, 1 - field.Height - field.Y);
 
             if (_selectedFieldIndex != hitIdx)
             {
@@ -438,25 +438,25 @@ public partial class MainWindow : Window
                 _suppressUiEvents = false;
                 LoadSelectedFieldToEditor();
             }
-            string colName = AppLocalizer.FieldName(col.Field, col.DisplayName);
-            TxtStatusMsg.Text = AppLocalizer.T("Moviendo caja '" + colName + "' (botón derecho)...", "Moving box '" + colName + "' (right-click drag)...");
+            string fieldName = AppLocalizer.FieldName(field.Field, field.DisplayName);
+            TxtStatusMsg.Text = AppLocalizer.T("Moviendo caja '" + fieldName + "' (botón derecho)...", "Moving box '" + fieldName + "' (right-click drag)...");
         }
         else
         {
             _movingAllRois = true;
             for (int i = 0; i < fields.Count; i++)
             {
-                var col = fields[i];
-                if (!col.Enabled) continue;
-                _roiMoveOrig.Add((i, col.X, col.Y));
+                var field = fields[i];
+                if (!field.Enabled) continue;
+                _roiMoveOrig.Add((i, field.X, field.Y));
                 // The tightest bound wins. Example: boxes at X = 0.2 (W 0.3) and X = 0.6 (W 0.3)
                 // give min = max(-0.2, -0.6) = -0.2 and max = min(0.5, 0.1) = 0.1, so the group
                 // can move 0.2 left and 0.1 right. As for one box, Math.Max(0, …) keeps a box that
                 // already sticks out past the edge from giving a negative upper bound.
-                _roiMoveMinDx = Math.Max(_roiMoveMinDx, -col.X);
-                _roiMoveMaxDx = Math.Min(_roiMoveMaxDx, Math.Max(0, 1 - col.Width - col.X));
-                _roiMoveMinDy = Math.Max(_roiMoveMinDy, -col.Y);
-                _roiMoveMaxDy = Math.Min(_roiMoveMaxDy, Math.Max(0, 1 - col.Height - col.Y));
+                _roiMoveMinDx = Math.Max(_roiMoveMinDx, -field.X);
+                _roiMoveMaxDx = Math.Min(_roiMoveMaxDx, Math.Max(0, 1 - field.Width - field.X));
+                _roiMoveMinDy = Math.Max(_roiMoveMinDy, -field.Y);
+                _roiMoveMaxDy = Math.Min(_roiMoveMaxDy, Math.Max(0, 1 - field.Height - field.Y));
             }
             // No enabled boxes means there is nothing to move, so the drag is not started and the
             // mouse is not captured.
@@ -509,16 +509,16 @@ public partial class MainWindow : Window
         // direction works; it is capped at 0.98 to leave room for the minimum size.
         double nx = Math.Clamp(Math.Min(_roiDragStart.X, curPos.X) / cw, 0.00, 0.98);
         double ny = Math.Clamp(Math.Min(_roiDragStart.Y, curPos.Y) / ch, 0.00, 0.98);
-        // nw and nh hold the right and bottom edges, not the size; each edge is forced at least
+        // nRight and nBottom hold the right and bottom edges; each edge is forced at least
         // 0.015 (or 0.02) past the left or top edge. Example: a drag from 100 to 102 px across
         // 1000 px gives nx = 0.1, right edge 0.115, width 0.015.
-        double nw = Math.Clamp(Math.Max(_roiDragStart.X, curPos.X) / cw, nx + 0.015, 1.00);
-        double nh = Math.Clamp(Math.Max(_roiDragStart.Y, curPos.Y) / ch, ny + 0.02, 1.00);
+        double nRight = Math.Clamp(Math.Max(_roiDragStart.X, curPos.X) / cw, nx + 0.015, 1.00);
+        double nBottom = Math.Clamp(Math.Max(_roiDragStart.Y, curPos.Y) / ch, ny + 0.02, 1.00);
 
         if (_isDrawingAnchorMode)
         {
             var anchor = _coordinator.Profile.Anchor;
-            anchor.X = nx; anchor.Y = ny; anchor.Width = nw - nx; anchor.Height = nh - ny;
+            anchor.X = nx; anchor.Y = ny; anchor.Width = nRight - nx; anchor.Height = nBottom - ny;
             RedrawRoiOverlays();
         }
         else
@@ -526,7 +526,7 @@ public partial class MainWindow : Window
             // Safe to index here because a draw only starts after the selected index was checked
             // on button press.
             var field = _coordinator.Profile.Fields[_selectedFieldIndex];
-            field.X = nx; field.Y = ny; field.Width = nw - nx; field.Height = nh - ny;
+            field.X = nx; field.Y = ny; field.Width = nRight - nx; field.Height = nBottom - ny;
             RedrawRoiOverlays();
         }
     }
@@ -546,11 +546,11 @@ public partial class MainWindow : Window
 
                 // Finishing an anchor drag leaves draw mode and immediately captures a reference
                 // from the new box; the checkbox follows the result under the suppress flag.
-                bool ok = _coordinator.CaptureAnchorReference(out string capSt);
+                bool ok = _coordinator.CaptureAnchorReference(out string message);
                 _suppressUiEvents = true;
                 ChkAnchorEnabled.IsChecked = ok && _coordinator.Profile.Anchor.Enabled;
                 _suppressUiEvents = false;
-                TxtStatusMsg.Text = capSt;
+                TxtStatusMsg.Text = message;
             }
             RedrawRoiOverlays();
         }
@@ -600,7 +600,7 @@ public partial class MainWindow : Window
         RedrawRoiOverlays();
     }
 
-    private void LstFields_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void LstFields_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Skips programmatic selection changes and the -1 index that a cleared selection reports.
         if (_suppressUiEvents || LstFields.SelectedIndex < 0) return;
