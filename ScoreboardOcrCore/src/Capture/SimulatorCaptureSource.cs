@@ -359,18 +359,18 @@ public sealed class SimulatorCaptureSource : IVideoCaptureSource
         // never mixes values from before and after a user action.
         lock (_stateLock)
         {
-            double gt = Math.Max(0, _gameTimeRemainingSec);
+            double gameTime = Math.Max(0, _gameTimeRemainingSec);
             // For example, 125.5 s gives mins 2, secs 5 and tenths 5; the clamps keep
             // floating-point rounding from producing 60 seconds or 10 tenths.
-            mins = (int)(gt / 60.0);
-            double gsec = gt - mins * 60.0;
-            secs = Math.Clamp((int)Math.Floor(gsec), 0, 59);
-            tenths = Math.Clamp((int)Math.Floor((gsec - secs) * 10.0), 0, 9);
+            mins = (int)(gameTime / 60.0);
+            double gameSecs = gameTime - mins * 60.0;
+            secs = Math.Clamp((int)Math.Floor(gameSecs), 0, 59);
+            tenths = Math.Clamp((int)Math.Floor((gameSecs - secs) * 10.0), 0, 9);
 
-            double st = Math.Max(0, _shotTimeRemainingSec);
+            double shotTime = Math.Max(0, _shotTimeRemainingSec);
             // For example, 20.75 s gives shotInt 20 and shotTenths 7.
-            shotInt = Math.Clamp((int)Math.Floor(st), 0, 99);
-            shotTenths = Math.Clamp((int)Math.Floor((st - shotInt) * 10.0), 0, 9);
+            shotInt = Math.Clamp((int)Math.Floor(shotTime), 0, 99);
+            shotTenths = Math.Clamp((int)Math.Floor((shotTime - shotInt) * 10.0), 0, 9);
 
             // Glitch injection visual
             if (_injectGlitchFrames > 0)
@@ -414,49 +414,49 @@ public sealed class SimulatorCaptureSource : IVideoCaptureSource
 
         // ---- Paleta de colores LED ----
         uint ledWhite = _graphicStyle ? 0xFFFFF4D0 : 0xFFFFC420;
-        uint ledAmber = _graphicStyle ? 0xFFFF5252 : 0xFFFF2424;
+        uint ledRed = _graphicStyle ? 0xFFFF5252 : 0xFFFF2424;
         uint ledGreen = _graphicStyle ? 0xFF55FF88 : 0xFF28EE58;
         uint ledDim = _graphicStyle ? 0xFF1E2633 : 0xFF181A1E;
 
         // 1. Minutos (2 dígitos grandes) y separador de dos puntos
-        DrawMultiDigit(b, nx: 0.325, ny: 0.11, nw: 0.135, nh: 0.25, val: mins, slots: 2, padZero: true, fg: ledWhite, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.325, ny: 0.11, nw: 0.135, nh: 0.25, value: mins, slots: 2, padZero: true, fg: ledWhite, dim: ledDim);
 
         // Dos puntos grandes de reloj de baloncesto (separador de minutos/segundos)
         DrawFilledCircle(b, 267, 53, 4, ledWhite);
         DrawFilledCircle(b, 267, 78, 4, ledWhite);
 
         // 2. Segundos (2 dígitos grandes) y décimas
-        DrawMultiDigit(b, nx: 0.495, ny: 0.11, nw: 0.135, nh: 0.25, val: secs, slots: 2, padZero: true, fg: ledWhite, dim: ledDim);
-        DrawMultiDigit(b, nx: 0.645, ny: 0.17, nw: 0.065, nh: 0.19, val: tenths, slots: 1, padZero: true, fg: ledWhite, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.495, ny: 0.11, nw: 0.135, nh: 0.25, value: secs, slots: 2, padZero: true, fg: ledWhite, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.645, ny: 0.17, nw: 0.065, nh: 0.19, value: tenths, slots: 1, padZero: true, fg: ledWhite, dim: ledDim);
 
         // 3. Marcador local / visitante de 3 dígitos extremos
-        DrawMultiDigit(b, nx: 0.055, ny: 0.13, nw: 0.21, nh: 0.27, val: hScore, slots: 3, padZero: false, fg: ledAmber, dim: ledDim);
-        DrawMultiDigit(b, nx: 0.735, ny: 0.13, nw: 0.21, nh: 0.27, val: aScore, slots: 3, padZero: false, fg: ledAmber, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.055, ny: 0.13, nw: 0.21, nh: 0.27, value: hScore, slots: 3, padZero: false, fg: ledRed, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.735, ny: 0.13, nw: 0.21, nh: 0.27, value: aScore, slots: 3, padZero: false, fg: ledRed, dim: ledDim);
 
         // 4. Reloj de posesión inferior (24.9 -> "24 . 9") centrado
-        DrawMultiDigit(b, nx: 0.415, ny: 0.48, nw: 0.14, nh: 0.28, val: shotInt, slots: 2, padZero: false, fg: ledAmber, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.415, ny: 0.48, nw: 0.14, nh: 0.28, value: shotInt, slots: 2, padZero: false, fg: ledRed, dim: ledDim);
         // Décimas
-        DrawMultiDigit(b, nx: 0.568, ny: 0.55, nw: 0.065, nh: 0.21, val: shotTenths, slots: 1, padZero: true, fg: ledAmber, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.568, ny: 0.55, nw: 0.065, nh: 0.21, value: shotTenths, slots: 1, padZero: true, fg: ledRed, dim: ledDim);
 
         // 5. Faltas de equipo / periodo
-        DrawMultiDigit(b, nx: 0.105, ny: 0.50, nw: 0.09, nh: 0.23, val: hFouls, slots: 1, padZero: true, fg: ledWhite, dim: ledDim);
-        DrawMultiDigit(b, nx: 0.805, ny: 0.50, nw: 0.09, nh: 0.23, val: aFouls, slots: 1, padZero: true, fg: ledWhite, dim: ledDim);
-        DrawMultiDigit(b, nx: 0.280, ny: 0.52, nw: 0.075, nh: 0.21, val: period, slots: 1, padZero: true, fg: ledGreen, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.105, ny: 0.50, nw: 0.09, nh: 0.23, value: hFouls, slots: 1, padZero: true, fg: ledWhite, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.805, ny: 0.50, nw: 0.09, nh: 0.23, value: aFouls, slots: 1, padZero: true, fg: ledWhite, dim: ledDim);
+        DrawMultiDigit(b, nx: 0.280, ny: 0.52, nw: 0.075, nh: 0.21, value: period, slots: 1, padZero: true, fg: ledGreen, dim: ledDim);
 
         // 6. Timeouts (puntos de equipo abajo-izquierda y abajo-derecha)
         DrawTimeoutDots(b, nx: 0.060, ny: 0.80, nw: 0.15, nh: 0.11, litCount: hTo, total: 3, fg: ledWhite, dim: ledDim);
         DrawTimeoutDots(b, nx: 0.790, ny: 0.80, nw: 0.15, nh: 0.11, litCount: aTo, total: 3, fg: ledWhite, dim: ledDim);
 
         // 7. Bonus / Posesión (pequeños recuadros inferiores)
-        DrawIndicatorBox(b, nx: 0.240, ny: 0.80, nw: 0.065, nh: 0.11, color: hBonus ? ledAmber : ledDim);
-        DrawIndicatorBox(b, nx: 0.695, ny: 0.80, nw: 0.065, nh: 0.11, color: aBonus ? ledAmber : ledDim);
+        DrawIndicatorBox(b, nx: 0.240, ny: 0.80, nw: 0.065, nh: 0.11, color: hBonus ? ledRed : ledDim);
+        DrawIndicatorBox(b, nx: 0.695, ny: 0.80, nw: 0.065, nh: 0.11, color: aBonus ? ledRed : ledDim);
 
         // Exactly one of the two possession boxes is lit when possession is Home or Away.
-        DrawIndicatorBox(b, nx: 0.345, ny: 0.80, nw: 0.065, nh: 0.11, color: poss == PossessionDirection.Home ? ledAmber : ledDim);
-        DrawIndicatorBox(b, nx: 0.590, ny: 0.80, nw: 0.065, nh: 0.11, color: poss == PossessionDirection.Away ? ledAmber : ledDim);
+        DrawIndicatorBox(b, nx: 0.345, ny: 0.80, nw: 0.065, nh: 0.11, color: poss == PossessionDirection.Home ? ledRed : ledDim);
+        DrawIndicatorBox(b, nx: 0.590, ny: 0.80, nw: 0.065, nh: 0.11, color: poss == PossessionDirection.Away ? ledRed : ledDim);
     }
 
-    private unsafe void DrawMultiDigit(uint* buf, double nx, double ny, double nw, double nh, int val, int slots, bool padZero, uint fg, uint dim)
+    private unsafe void DrawMultiDigit(uint* buf, double nx, double ny, double nw, double nh, int value, int slots, bool padZero, uint fg, uint dim)
     {
         int x0 = (int)Math.Round(nx * BoardW);
         int y0 = (int)Math.Round(ny * BoardH);
@@ -466,7 +466,7 @@ public sealed class SimulatorCaptureSource : IVideoCaptureSource
         // 3 px on each side to give a 32x64 digit.
         int step = w / slots;
 
-        string str = padZero ? val.ToString().PadLeft(slots, '0') : val.ToString().PadLeft(slots, ' ');
+        string str = padZero ? value.ToString().PadLeft(slots, '0') : value.ToString().PadLeft(slots, ' ');
         // Values longer than the slot count keep only their rightmost digits, so 123 in two slots
         // shows 23.
         if (str.Length > slots) str = str[^slots..];
@@ -635,26 +635,26 @@ public sealed class SimulatorCaptureSource : IVideoCaptureSource
     private void BuildPerspectiveProjectionLut()
     {
         // Homografía manual desde el espacio plano interno del marcador 560x280 hacia el cuadrilátero 3D trapezoidal en pantalla 1280x720
-        var q = _graphicStyle
+        var topLeft = _graphicStyle
             ? new NormalizedPoint(0.15, 0.15)
             : new NormalizedPoint(0.14, 0.16);
-        var r = _graphicStyle
+        var topRight = _graphicStyle
             ? new NormalizedPoint(0.85, 0.15)
             : new NormalizedPoint(0.86, 0.19);
-        var s = _graphicStyle
+        var bottomRight = _graphicStyle
             ? new NormalizedPoint(0.85, 0.82)
             : new NormalizedPoint(0.88, 0.82);
-        var t = _graphicStyle
+        var bottomLeft = _graphicStyle
             ? new NormalizedPoint(0.15, 0.82)
             : new NormalizedPoint(0.12, 0.79);
 
         // The loop below applies h as a row-major 3x3 matrix to a frame pixel (x, y) and gets a
         // board coordinate, so every output pixel can look up its source.
         double[] h = PerspectiveWarper.ComputeHomography(
-            q.X * _width, q.Y * _height,
-            r.X * _width, r.Y * _height,
-            s.X * _width, s.Y * _height,
-            t.X * _width, t.Y * _height,
+            topLeft.X * _width, topLeft.Y * _height,
+            topRight.X * _width, topRight.Y * _height,
+            bottomRight.X * _width, bottomRight.Y * _height,
+            bottomLeft.X * _width, bottomLeft.Y * _height,
             0, 0, BoardW, 0, BoardW, BoardH, 0, BoardH);
 
         _inverseProjLut = new int[_width * _height];
