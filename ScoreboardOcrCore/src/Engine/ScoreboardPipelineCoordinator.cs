@@ -47,7 +47,7 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
     /// Holds the latest 640x360 BGRA downscale of the full frame, 640 * 360 * 4 = 921,600 bytes. It
     /// is written only on throttled UI passes and is read later as the anchor reference source.
     /// </summary>
-    private readonly byte[] _fullPreviewBuffer = new byte[640 * 360 * 4];
+    private readonly byte[] _fullPreviewBuffer = new byte[PreviewW * PreviewH * 4];
     /// <summary>
     /// Stays false until the first throttled pass with GenerateFullFramePreview on, and
     /// CaptureAnchorReference refuses to run before then.
@@ -132,8 +132,7 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
                     continue;
                 }
 
-                bool success = _ocr.TryRegisterNovelGlyph(Profile, glyph, onlyInspectedField);
-                if (success)
+                if (_ocr.TryRegisterNovelGlyph(Profile, glyph, onlyInspectedField))
                 {
                     added++;
                 }
@@ -422,7 +421,7 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
     {
         // TryEnter returns immediately. If an operator call or the previous frame holds the lock,
         // this frame is dropped rather than waiting.
-        if (!System.Threading.Monitor.TryEnter(_processLock))
+        if (!Monitor.TryEnter(_processLock))
         {
             return; // Se o processamento anterior estiver lento, pulamos o frame para evitar enfileiramento infinito.
         }
@@ -457,7 +456,7 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
             double elapsedS = _clockWatch.Elapsed.TotalSeconds;
             // elapsedS comes from a watch started when the coordinator was built, so it keeps
             // growing across source restarts.
-            ScoreboardState state = _logic.Update(rawReadings, Profile.Timing, elapsedS, (double)rawFrame.NominalFps, ocrMs);
+            ScoreboardState state = _logic.Update(rawReadings, Profile.Timing, elapsedS, rawFrame.NominalFps, ocrMs);
 
             // 4. Saídas
             _outputs.EnqueueIfNeeded(state, Profile.Output, Profile.Timing, forceSend: false);
@@ -514,7 +513,7 @@ public sealed class ScoreboardPipelineCoordinator : IDisposable
         }
         finally
         {
-            System.Threading.Monitor.Exit(_processLock);
+            Monitor.Exit(_processLock);
         }
 
         if (adjusted)
