@@ -32,7 +32,7 @@ namespace ScoreboardOcr.App
             var names = new List<string> { "" };
             if (vmixFieldNames != null) names.AddRange(vmixFieldNames);
             CmbVmixTarget.ItemsSource = names;
-            AppLocalizer.ApplyToVisualTree(this);
+            AppLocalizer.ApplyToLogicalTree(this);
         }
 
         private void CmbKind_SelectionChanged(object sender, SelectionChangedEventArgs e)

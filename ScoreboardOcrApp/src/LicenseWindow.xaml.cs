@@ -72,7 +72,7 @@ namespace ScoreboardOcr.App
 
         private void ApplyLanguage()
         {
-            AppLocalizer.ApplyToVisualTree(this);
+            AppLocalizer.ApplyToLogicalTree(this);
             // The button shows the language it will switch to: "ES" while English is active.
             BtnLangToggle.Content = AppLocalizer.IsEnglish ? "ES" : "EN";
             // The mode-dependent texts are set in code through T(...), not in the visual tree, so

@@ -117,7 +117,7 @@ public partial class MainWindow : Window
 
     private void ApplyLanguage()
     {
-        AppLocalizer.ApplyToVisualTree(this);
+        AppLocalizer.ApplyToLogicalTree(this);
         // The toggle shows the language it will switch to: "ES" while English is active and "EN"
         // otherwise.
         BtnLangToggle.Content = AppLocalizer.IsEnglish ? "ES" : "EN";
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         RedrawRoiOverlays();
         RefreshLearnedCatalogUi();
         // The learning button caption is rebuilt from the checkbox state, because
-        // ApplyToVisualTree alone does not reflect the ON/OFF state.
+        // ApplyToLogicalTree alone does not reflect the ON/OFF state.
         bool learning = ChkAutoLearnMode.IsChecked == true;
         BtnTopLearningToggle.Content = learning
             ? AppLocalizer.T("● Aprendizaje: ON", "● Learning: ON")

@@ -3,7 +3,7 @@
  * per user across sessions. When the class is first used, it loads the saved language, or one
  * derived from the UI culture. The static constructor then loads a fixed table of Spanish/English
  * pairs into two exact-match maps, one for each direction. SetLanguage or ToggleLanguage updates
- * CurrentLang, writes it to a small text file and raises LanguageChanged. ApplyToVisualTree, given
+ * CurrentLang, writes it to a small text file and raises LanguageChanged. ApplyToLogicalTree, given
  * a root element, walks the element tree and swaps each recognized string for its counterpart.
  * Text built in code goes through T or FieldName instead, which pick between two given strings by
  * the current language.
@@ -320,7 +320,7 @@ namespace ScoreboardOcr.App.Localization
             }
 
             // State is updated before saving and before the event, so any handler calling T,
-            // FieldName or ApplyToVisualTree already sees the new language. SaveLanguage swallows
+            // FieldName or ApplyToLogicalTree already sees the new language. SaveLanguage swallows
             // its own failures, so the switch still takes effect in memory for this session even
             // if the file cannot be written.
             CurrentLang = normalized;
@@ -336,7 +336,7 @@ namespace ScoreboardOcr.App.Localization
         }
 
         /// <summary>Walk the logical tree starting at root, translating strings in-place.</summary>
-        public static void ApplyToVisualTree(DependencyObject root)
+        public static void ApplyToLogicalTree(DependencyObject root)
         {
             // Reference equality makes each object count once even if its type overrides Equals.
             // Some elements are reached both through a control's Content or Items and again as a

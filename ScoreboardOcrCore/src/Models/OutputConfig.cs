@@ -1,7 +1,7 @@
 /*
  * Holds the settings for every output: the vMix title link, a UDP key/value feed, a CharacterWorks
- * HTTP endpoint, an XML file and an HTTP XML endpoint. Only the vMix settings are read in the
- * shown code, by the TCP title client.
+ * HTTP endpoint, an XML file and an HTTP XML endpoint. The output dispatcher reads them and hands
+ * the vMix settings to the TCP title client.
  */
 namespace ScoreboardOcr.Core.Models;
 
@@ -89,8 +89,8 @@ public sealed class OutputConfig
     public bool VmixToggleIndicatorVisibility { get; set; } = true;
 
     /// <summary>
-    /// Settings for a UDP key/value output and its heartbeat interval in milliseconds; not read in
-    /// the shown code.
+    /// Settings for a UDP key/value output and the heartbeat interval in milliseconds after which
+    /// the dispatcher sends the state again even if nothing changed.
     /// </summary>
     public bool EnableUdpKeyValue { get; set; } = true;
     public string UdpHost { get; set; } = "127.0.0.1";

@@ -1,6 +1,6 @@
 /*
- * Groups settings for clock timing, display format and plausibility checks on OCR readings. In the
- * shown code only the two display flags are read: the vMix builder passes
+ * Groups settings for clock timing, display format and plausibility checks on OCR readings. The
+ * clock and sanity engine reads them, and the output builders pass
  * ShowClockTenthsUnderOneMinute and ShowShotClockTenthsUnderFiveSeconds to the state's clock
  * formatters.
  */
